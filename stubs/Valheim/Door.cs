@@ -1,0 +1,7 @@
+// Stand-in for Valheim (assembly_valheim): Door. The mod only tells doors apart from other pieces.
+using UnityEngine;
+
+public class Door : MonoBehaviour
+{
+    public string m_name = "Door";
+}
