@@ -92,7 +92,7 @@ namespace ValheimRailway.Rails
             if (!RailSwitchTopology.TryJunction(state, endpoints, out var junction, out reason, DefaultSnapDistance))
                 return false;
             if (RailSwitchTopology.Resolve(junction.Stem, endpoints, controls, out _, out reason, DefaultSnapDistance)
-                != RailSwitchTopology.Resolution.Accepted)
+                != RailSwitchTopology.Outcome.Connected)
                 return false;
             return Find(junction.Stem, out stem) && Find(junction.RouteA, out routeA)
                 && Find(junction.RouteB, out routeB);
@@ -428,7 +428,7 @@ namespace ValheimRailway.Rails
                 return false;
             var d = Describe(current, departingEndpoint);
             if (RailSwitchTopology.Resolve(d, endpoints, controls, out var match, out _, snapDistance)
-                != RailSwitchTopology.Resolution.Accepted
+                != RailSwitchTopology.Outcome.Connected
                 || !Find(match, out next)) return false;
             enteringEndpoint = match.End ? RailEndpoint.End : RailEndpoint.Start;
             return true;

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using JetBrains.Annotations;
 using UnityEngine;
-using ValheimRailway.Automation;
-using ValheimRailway.Economy;
 using ValheimRailway.Trains;
 
 namespace ValheimRailway.Rails

@@ -267,7 +267,7 @@ namespace ValheimRailway
 
         private void OnDestroy()
         {
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
             _harmony = null;
             _assets?.Dispose();
             _assets = null;

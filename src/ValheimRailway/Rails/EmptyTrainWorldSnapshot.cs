@@ -36,7 +36,7 @@ namespace ValheimRailway.Rails
         private ZDOMan _manager;
         private Dictionary<ZDOID, ZDO> _world;
         private long _capturedPrefabMutationVersion;
-        private readonly StableWorldMembership<ZDOID, ZDO> _membership = new StableWorldMembership<ZDOID, ZDO>(trackObjects: true);
+        private readonly StableWorldMembership<ZDOID, ZDO> _membership = new StableWorldMembership<ZDOID, ZDO>(inputHasUniqueKeys: true);
 
         internal bool IsAbsentMountedChild(ZDO car, string key)
         {
