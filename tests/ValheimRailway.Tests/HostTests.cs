@@ -1,0 +1,194 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using ValheimRailway.Building;
+using ValheimRailway.Example;
+using ValheimRailway.Rails;
+using ValheimRailway.Trains;
+using Xunit;
+
+namespace ValheimRailway.Tests
+{
+    // Each job runs through the host as a player would.
+    public abstract class HostTest : IDisposable
+    {
+        protected GameHost Host = new GameHost();
+
+        protected string Do(params string[] lines)
+        {
+            return string.Concat(lines.Select(line => Host.Execute(line)));
+        }
+
+        protected T Get<T>(int number) where T : Component
+        {
+            return Host[number].GetComponent<T>();
+        }
+
+        protected string Line(int count, float z0 = 0f, string prefab = "VR_TrackStraight")
+        {
+            return string.Join("\n", Enumerable.Range(0, count).Select(i => Do($"place {prefab} 0 0 {z0 + 4 * i}")));
+        }
+
+        public void Dispose()
+        {
+            Host.Dispose();
+        }
+    }
+
+    public class TrackAndTrainTests : HostTest
+    {
+        [Fact]
+        public void J1_PluginStartsWithPatchesPiecesAndCommand()
+        {
+            Assert.NotNull(ZNetScene.instance.GetComponent<RailSwitchService>());
+            Assert.NotNull(ZNetScene.instance.GetComponent<EmptyTrainSummonService>());
+            Assert.NotNull(ZNetScene.instance.GetComponent<EmptyTrainOwnerRelease>());
+            foreach (string piece in new[] { "VR_TrackStraight", "VR_TrackStation", "VR_TrackFlexible", "VR_RailSwitch", "VR_RailPlatform",
+                "VR_TrainControlStand", "VR_TrainDestinationDisplay", "VR_TrainDoor", "VR_TrainLampInterior", "VR_TrainLampExterior", "VR_TrainLadder" })
+                Assert.NotNull(ZNetScene.instance.GetPrefab(piece).GetComponent<Piece>());
+            Assert.Contains("[console] No active rail platform was found.", Do("console vr_train"));
+            Host.Dispose();
+            TextWriter console = Console.Out;
+            StringWriter log = new StringWriter();
+            Console.SetOut(log);
+            Host = new GameHost();
+            Console.SetOut(console);
+            Assert.Contains("[Info   :Valheim Railway] Loaded Valheim Railway 0.7.5", log.ToString());
+        }
+
+        [Fact]
+        public void J2_PlacedRailsJoinIntoOneLine()
+        {
+            Do("place VR_TrackStraight 0 0 0", "place VR_TrackStation 0 0 4", "place VR_TrackStraight 0 0 8");
+            RailSegment first = Get<RailSegment>(1), station = Get<RailSegment>(2), last = Get<RailSegment>(3);
+            Assert.True(RailRegistry.TryFindContinuation(first, RailEndpoint.End, out RailSegment next, out RailEndpoint entering));
+            Assert.Same(station, next);
+            Assert.Equal(RailEndpoint.Start, entering);
+            Assert.True(RailRegistry.TryFindContinuation(last, RailEndpoint.Start, out next, out entering));
+            Assert.Same(station, next);
+            Assert.Equal(RailEndpoint.End, entering);
+            Assert.False(RailRegistry.TryFindContinuation(last, RailEndpoint.End, out _, out _));
+            Assert.True(RailRegistry.IsEndpointOpen(first, RailEndpoint.Start, null));
+            Assert.False(RailRegistry.IsEndpointOpen(first, RailEndpoint.End, null));
+        }
+
+        [Fact]
+        public void J3_FlexibleRailClosesAGapOrIsRefused()
+        {
+            Do("place VR_TrackStraight 0 0 0", "place VR_TrackStraight 1 0 10 10");
+            Assert.Contains("#3 VR_TrackFlexible", Do("place VR_TrackFlexible 0 0 4"));
+            ZDO zdo = Get<ZNetView>(3).GetZDO();
+            Assert.True(zdo.GetBool(FlexibleRail.HasShapeKey));
+            Assert.True(Vector3.Distance(new Vector3(1, 0, 10), Get<RailSegment>(3).GetEndpointPosition(RailEndpoint.End)) < 0.01f);
+            Assert.True(RailRegistry.TryFindContinuation(Get<RailSegment>(1), RailEndpoint.End, out RailSegment next, out _));
+            Assert.Same(Get<RailSegment>(3), next);
+            string refused = Do("place VR_TrackFlexible 30 0 30");
+            Assert.Contains("[message] Flexible rail was not placed: snap one end within 0.5 m of an open rail endpoint", refused);
+            Assert.DoesNotContain("VR_TrackFlexible (30", refused + Do("list"));
+        }
+
+        [Fact]
+        public void J4_PlacedPlatformSnapsAndCouples()
+        {
+            Line(4);
+            Assert.Contains("[message] Rail vehicle snapped to track.", Do("place VR_RailPlatform 0.5 0.3 10"));
+            Assert.Equal(0f, Host[5].transform.position.x, 3);
+            Assert.Contains("[message] Rail vehicle snapped to track and coupled.", Do("place VR_RailPlatform 0 0.3 5"));
+            Assert.True(Get<TrainConsist>(5).HasFollower(Get<TrainConsist>(6)));
+            Assert.Contains("[message] Rail vehicle was not placed on track", Do("place VR_RailPlatform 40 0.3 40", "wait 1.6"));
+        }
+
+        [Fact]
+        public void J5_TrainCommandRepliesAndUsageErrors()
+        {
+            Do("place VR_RailPlatform 0 0.3 30");
+            Assert.Contains("Platform is not attached to a rail; use vr_train snap first.", Do("console vr_train go"));
+            Line(3, 24);
+            Assert.Contains("[console] Nearest platform snapped to track.", Do("console vr_train snap"));
+            Assert.Contains("speed=0.00 m/s, requested=0% (200% maximum), mounted pieces=0/128.", Do("console vr_train status"));
+            Assert.Contains("[console] Train departing at throttle 0.25.", Do("console vr_train start"));
+            Assert.Contains("[console] Train departing at throttle -1.50.", Do("console vr_train go -1.5"));
+            Assert.Contains("[console] Train throttle set to 2.00.", Do("console vr_train speed 2"));
+            Assert.Contains("[console] Train departing forward at throttle 0.50.", Do("console vr_train forward 0.5"));
+            Assert.Contains("[console] Train departing reverse at throttle 0.25.", Do("console vr_train reverse"));
+            Assert.Contains("[console] Train stopped.", Do("console vr_train brake"));
+            Assert.Contains("[console] No second active platform was found.", Do("console vr_train couple"));
+            Assert.Contains("[console] vr_train status | snap", Do("console vr_train help"));
+            Assert.Contains("Usage: vr_train go [-2..2]", Do("console vr_train go 3"));
+            Assert.Contains("Usage: vr_train speed <-2..2>", Do("console vr_train speed"));
+            Assert.Contains("Usage: vr_train forward [0..2]", Do("console vr_train forward -1"));
+            Assert.Contains("Unknown train command 'fly'. Use vr_train help.", Do("console vr_train fly"));
+        }
+
+        [Fact]
+        public void J6_TrainsRunOverJointsAndStopAtStationsAndTrackEnd()
+        {
+            Line(6);
+            Do("place VR_TrackStation 0 0 24", "place VR_TrackStraight 0 0 28", "place VR_RailPlatform 0 0.3 7", "place VR_RailPlatform 0 0.3 2");
+            TrainConsist leader = Get<TrainConsist>(9), follower = Get<TrainConsist>(10);
+            Do("console vr_train go 1", "wait 4");
+            Assert.Equal(6f, leader.Speed, 1);
+            Assert.Equal(5f, Vector3.Distance(leader.transform.position, follower.transform.position), 1);
+            Do("wait 4");
+            Assert.Equal(0f, leader.Speed, 3);
+            Assert.Equal(26f, Host[9].transform.position.z, 2);
+            Do("console vr_train go 1", "wait 3");
+            Assert.Equal(0f, leader.Speed, 3);
+            Assert.True(Host[9].transform.position.z > 29f);
+            Do("console vr_train reverse 1", "wait 1");
+            Assert.True(leader.Speed < 0f);
+            Assert.Equal(0f, Host[9].transform.eulerAngles.y, 1);
+            Assert.True(Host[10].transform.position.z < Host[9].transform.position.z);
+        }
+
+        [Fact]
+        public void J15_PlayerOnAMovingCarIsCarried()
+        {
+            Line(8);
+            Do("place VR_RailPlatform 0 0.3 6", "place VR_TrainLadder 0.8 0.5 5", "player 0 0.6 7", "wait 0.5");
+            Player player = Host.LocalPlayer;
+            float start = player.transform.position.z;
+            Do("console vr_train go 1", "wait 3");
+            float carried = Host[9].transform.position.z - 6f;
+            Assert.True(carried > 5f);
+            Assert.Equal(start + carried, player.transform.position.z, 0);
+            Assert.True(player.transform.position.y > 0.3f);
+            Assert.NotNull(Get<MountedPieceLink>(10).Car);
+        }
+    }
+
+    public class MountedPieceTests : HostTest
+    {
+        [Fact]
+        public void J14_PieceMountsRidesAndSurvivesReload()
+        {
+            string world = Path.Combine(Path.GetTempPath(), "vr-j14-" + Guid.NewGuid().ToString("N") + ".world");
+            Host.Dispose();
+            Host = new GameHost(world);
+            Line(5);
+            Do("place VR_RailPlatform 0 0.3 6", "place VR_TrainControlStand 0 0.5 7", "console vr_train go 1", "wait 1.5", "console vr_train stop", "wait 2");
+            float carZ = Host[6].transform.position.z;
+            Assert.Equal(carZ + 1f, Host[7].transform.position.z, 2);
+            Do("save");
+            Host.Dispose();
+            Host = new GameHost(world);
+            Assert.Contains($"#7 VR_TrainControlStand (0.00, 0.50, {carZ + 1f:0.00})", Do("list"));
+            Assert.Same(Get<TrainCar>(6), Get<MountedPieceLink>(7).Car);
+            File.Delete(world);
+        }
+
+        [Fact]
+        public void J16_RemovingACarDetachesItsPieces()
+        {
+            Line(3);
+            Do("place VR_RailPlatform 0 0.3 6", "place VR_TrainControlStand 0 0.5 7");
+            Assert.NotNull(Get<MountedPieceLink>(5).Car);
+            Do("remove #4", "wait 0.1");
+            Assert.Null(Host[4]);
+            Assert.NotNull(Host[5]);
+            Assert.False(Get<ZNetView>(5).GetZDO().GetBool(MountedPieceLink.MountedKey));
+            Assert.Null(Get<MountedPieceLink>(5).Car);
+        }
+    }
+}
