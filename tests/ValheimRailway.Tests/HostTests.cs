@@ -30,6 +30,11 @@ namespace ValheimRailway.Tests
             return string.Join("\n", Enumerable.Range(0, count).Select(i => Do($"place {prefab} 0 0 {z0 + 4 * i}")));
         }
 
+        protected int Number(string listed)
+        {
+            return int.Parse(System.Text.RegularExpressions.Regex.Match(Do("list"), "#(\\d+) " + System.Text.RegularExpressions.Regex.Escape(listed)).Groups[1].Value);
+        }
+
         public void Dispose()
         {
             Host.Dispose();
@@ -189,6 +194,94 @@ namespace ValheimRailway.Tests
             Assert.NotNull(Host[5]);
             Assert.False(Get<ZNetView>(5).GetZDO().GetBool(MountedPieceLink.MountedKey));
             Assert.Null(Get<MountedPieceLink>(5).Car);
+        }
+    }
+}
+
+namespace ValheimRailway.Tests
+{
+    public class StationAndSwitchTests : HostTest
+    {
+        [Fact]
+        public void J7_SwitchFlipsRouteAndTrainsFollowIt()
+        {
+            Do("place VR_TrackStraight 0 0 -8", "place VR_TrackStraight 0 0 -4", "place VR_TrackStraight 0 0 0",
+                "place VR_TrackStraight 0 0 0 10", "place VR_TrackStraight 0.69 0 3.94 10", "place VR_RailSwitch 0 0 0", "player 4 0 0");
+            Assert.Contains("Railway switch — Route A", Do("hover #6"));
+            Do("place VR_RailPlatform 1 0.3 5", "console vr_train reverse 1", "wait 4");
+            Assert.Equal(0f, Host[7].transform.position.x, 1);
+            Assert.Contains("[message] The junction cannot change now. Junction busy", Do("use #6", "wait 2"));
+            Do("console vr_train go 1", "wait 4");
+            Assert.Contains("[message] Switch set to Route B.", Do("use #6", "wait 1"));
+            Assert.Contains("Route B", Do("hover #6"));
+            Assert.True(Host[6].transform.Find("route_b_indicator").gameObject.activeSelf);
+            Assert.False(Host[6].transform.Find("route_a_indicator").gameObject.activeSelf);
+            Do("console vr_train reverse 1", "wait 6");
+            Assert.Equal(-8f, Host[7].transform.position.z, 1);
+            Do("console vr_train go 1", "wait 6");
+            Assert.True(Host[7].transform.position.x > 1f);
+            Do("place VR_RailSwitch 20 0 20");
+            Assert.Contains("Not configured: Snap this switch to three joined endpoints", Do("hover #8"));
+        }
+
+        [Fact]
+        public void J8_StationCallsRenamesAndRefusesFarCallers()
+        {
+            Line(2);
+            Line(3, 12);
+            Do("place VR_TrackStation 0 0 8", "place VR_RailPlatform 0 0.3 20", "player 20 0 10");
+            Assert.Contains("[message] Stand near the station sign and check ward permissions.", Do("use #6"));
+            Do("player 3.5 0 10");
+            Assert.Contains("[message] Train called to Station.", Do("use #6", "wait 1"));
+            Assert.Same(Get<RailStop>(6), Get<TrainConsist>(7).CalledStation);
+            Do("wait 8");
+            Assert.Equal(10f, Host[7].transform.position.z, 2);
+            Assert.Equal(0f, Get<TrainConsist>(7).Speed, 3);
+            Assert.Contains("[text] Station name", Do("use #6 shift"));
+            Assert.Contains("[message] Station named: Central Halt", Do("text <b>Central</b> Halt", "wait 0.5"));
+            Assert.StartsWith("Central Halt: Central Halt\n", Do("hover #6"));
+        }
+
+        [Fact]
+        public void J9_EmptyTrainSummonLoadedUnloadedAndRefused()
+        {
+            Do("place VR_TrackStation 0 0 0", "player 3.5 0 2");
+            Assert.Contains("[message] No eligible stopped empty train was found on the connected saved railway.", Do("use #1 ctrl", "wait 10"));
+            Line(3, 4);
+            Do("place VR_RailPlatform 0 0.3 9", "player 1.1 0.6 7", "wait 1");
+            Assert.Contains("[message] Someone is aboard or too close to the train.", Do("use #1 ctrl", "wait 10"));
+            Do("player 3.5 0 2", "place piece_chest_wood 0 0.2 2");
+            Assert.Contains("[message] Station arrival blocked: VR_RailPlatform would hit piece_chest_wood.", Do("use #1 ctrl", "wait 10"));
+            Assert.Contains("[message] Empty train summoned to Station.", Do("remove #6", "use #1 ctrl", "wait 2"));
+            Assert.Equal(2f, Host[5].transform.position.z, 2);
+
+            Host.Dispose();
+            Host = new GameHost();
+            Do("player 3.5 0 330", "place VR_TrackStation 0 0 0");
+            Line(85, 4);
+            Do("place VR_RailPlatform 0 0.3 330");
+            int train = Number("VR_RailPlatform");
+            Do("player 3.5 0 2", "wait 1");
+            Assert.Null(Host[train]);
+            Assert.Contains("[message] Empty train summoned to Station.", Do($"use #{Number("VR_TrackStation")} ctrl", "wait 3"));
+            Assert.Equal(2f, Host[train].transform.position.z, 2);
+        }
+
+        [Fact]
+        public void J18_GuardStonesRefuseOtherPlayersButNotTheirCreator()
+        {
+            foreach (string placer in new[] { " by 42", "" })
+            {
+                Host.Dispose();
+                Host = new GameHost();
+                Do("place VR_TrackStraight 0 0 -8", "place VR_TrackStraight 0 0 -4", "place VR_TrackStation 0 0 0", "place VR_TrackStraight 0 0 0 10",
+                    "place VR_RailSwitch 0 0 0", "place VR_RailPlatform 0 0.3 -6", "place VR_TrainControlStand 0 0.5 -5", "place guard_stone 6 0 -2 0" + placer);
+                string used = Do("player 3.5 0 1", "use #3", "use #5", "player 0 0.6 -6.5", "use #7");
+                bool refused = placer.Length > 0;
+                Assert.Equal(refused, used.Contains("[message] Stand near the station sign and check ward permissions."));
+                Assert.Equal(refused, used.Contains("[message] Stand near the lever and check junction and lever ward permissions."));
+                Assert.Equal(refused, used.Contains("[message] Stand near the train controls and check ward permissions."));
+            }
         }
     }
 }
