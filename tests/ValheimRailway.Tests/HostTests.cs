@@ -285,3 +285,72 @@ namespace ValheimRailway.Tests
         }
     }
 }
+
+namespace ValheimRailway.Tests
+{
+    public class TrainFittingTests : HostTest
+    {
+        [Fact]
+        public void J10_ControlStandDrivesStopsAndCouples()
+        {
+            Line(5);
+            Do("place VR_RailPlatform 0 0.3 4", "place VR_RailPlatform 0 0.3 16", "place VR_TrainControlStand 0 0.5 17", "player 0 0.6 16");
+            TrainConsist train = Get<TrainConsist>(7);
+            string presets = string.Concat(Enumerable.Range(0, 6).Select(i => Do("use #8 alt", "wait 1")));
+            Assert.Equal(new[] { "50%", "75%", "100%", "150%", "200%", "25%" },
+                System.Text.RegularExpressions.Regex.Matches(presets, @"Train speed (?:changed to|selected:) (\d+)% speed").Select(m => m.Groups[1].Value + "%"));
+            Assert.Contains("[message] Train set to forward at 25% speed.", Do("use #8", "wait 1"));
+            Assert.Equal(1.5f, train.Speed, 2);
+            Assert.Contains("[message] Train set to reverse at 25% speed.", Do("use #8 shift", "wait 2"));
+            Assert.Equal(-1.5f, train.Speed, 2);
+            Assert.Contains("[message] Train stopped.", Do("wait 4.6", "use #8 ctrl", "wait 3"));
+            Assert.Equal(0f, train.Speed, 3);
+            Assert.Contains("[message] Coupled VR_RailPlatform(Clone) at ", Do("use #8 ctrl shift", "wait 1"));
+            Assert.True(train.HasFollower(Get<TrainConsist>(6)));
+            Do("place VR_TrainControlStand 0 0.5 5", "player 0 0.6 4");
+            Assert.Contains("operate the lead vehicle's controls", Do("use #9"));
+        }
+
+        [Fact]
+        public void J11_DestinationDisplayShowsTrainState()
+        {
+            Line(2);
+            Line(3, 12);
+            Do("place VR_TrackStation 0 0 8", "place VR_RailPlatform 0 0.3 18", "place VR_TrainDestinationDisplay 0 0.5 19", "place VR_TrainDestinationDisplay 10 0 10");
+            Assert.Contains("text display_text: DESTINATION\nNOT SET\n\nSTOPPED", Do("look #8"));
+            Assert.Contains("text display_text: DESTINATION\nNOT CONNECTED\n\nMount on a train", Do("look #9"));
+            Assert.Contains("text display_text: DESTINATION\nNOT SET\n\nMANUAL TRAVEL", Do("console vr_train reverse 0.5", "wait 1", "look #8"));
+            Do("console vr_train go 1", "wait 3", "player 3.5 0 10", "use #6 shift", "text North Gate", "wait 1");
+            Assert.Contains("text display_text: DESTINATION\nNorth Gate\n\nCALL INBOUND", Do("use #6", "wait 0.5", "look #8"));
+        }
+
+        [Fact]
+        public void J12_TrainDoorOpensClosesAndKeepsItsState()
+        {
+            string world = Path.Combine(Path.GetTempPath(), "vr-j12-" + Guid.NewGuid().ToString("N") + ".world");
+            Host.Dispose();
+            Host = new GameHost(world);
+            Line(3);
+            Do("place VR_RailPlatform 0 0.3 6", "place VR_TrainDoor 1 0.5 5", "player 1 0.6 5.5");
+            Assert.Contains("door_leaf (0.22, 0.50, 5.00) rot (0, 95, 0)", Do("use #5", "wait 2", "look #5"));
+            Assert.Contains("door_leaf (0.22, 0.50, 5.00) rot (0, 0, 0)", Do("use #5", "wait 2", "look #5"));
+            Do("use #5", "wait 2", "save");
+            Host.Dispose();
+            Host = new GameHost(world);
+            Assert.Contains("door_leaf (0.22, 0.50, 5.00) rot (0, 95, 0)", Do("wait 2", "look #5"));
+            File.Delete(world);
+        }
+
+        [Fact]
+        public void J13_LampsSwitchOffAndOn()
+        {
+            Line(3);
+            Do("place VR_RailPlatform 0 0.3 6", "place VR_TrainLampInterior -0.5 0.5 5", "place VR_TrainLampExterior 0.5 0.5 7", "player 0 0.6 6");
+            Assert.Contains("light light_anchor: Point on", Do("look #5"));
+            Assert.Contains("light light_anchor: Spot on", Do("look #6"));
+            Assert.Contains("light light_anchor: Point off", Do("use #5", "wait 0.5", "look #5"));
+            Assert.Contains("light light_anchor: Spot off", Do("use #6", "wait 0.5", "look #6"));
+            Assert.Contains("light light_anchor: Point on", Do("use #5", "wait 0.5", "look #5"));
+        }
+    }
+}
