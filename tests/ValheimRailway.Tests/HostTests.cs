@@ -354,3 +354,55 @@ namespace ValheimRailway.Tests
         }
     }
 }
+
+namespace ValheimRailway.Tests
+{
+    public class PersistenceTests : HostTest
+    {
+        [Fact]
+        public void J17_ReferencesSurviveSaveReloadAndLegacyMigration()
+        {
+            string world = Path.Combine(Path.GetTempPath(), "vr-j17-" + Guid.NewGuid().ToString("N") + ".world");
+            string migration = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "railway-reference-migration.tsv");
+            Host.Dispose();
+            Host = new GameHost(world);
+            Line(6);
+            Do("place VR_RailPlatform 0 0.3 10", "place VR_RailPlatform 0 0.3 5", "place VR_TrainControlStand 0 0.5 11",
+                "place VR_TrainLampInterior 0.5 0.5 9", "wait 1");
+            string before = Do("list");
+            Do("save");
+            Host.Dispose();
+            Host = new GameHost(world);
+            Assert.Equal(before, Do("wait 1", "list"));
+            Assert.True(Get<TrainConsist>(7).HasFollower(Get<TrainConsist>(8)));
+            Assert.Same(Get<TrainCar>(7), Get<MountedPieceLink>(9).Car);
+            Assert.Same(Get<TrainCar>(7), Get<MountedPieceLink>(10).Car);
+            Do("console vr_train go 1", "wait 1.5", "console vr_train stop", "wait 2");
+            float moved = Host[7].transform.position.z - 10f;
+            Assert.True(moved > 2f);
+            Assert.Equal(5f, Host[7].transform.position.z - Host[8].transform.position.z, 2);
+            Assert.Equal(moved, Host[9].transform.position.z - 11f, 2);
+
+            ZDO car = Get<ZNetView>(7).GetZDO(), stand = Get<ZNetView>(9).GetZDO();
+            car.Set("architect_group", "yard");
+            car.Set("architect_label", "lead");
+            stand.Set(MountedPieceLink.ParentKey, new ZDOID(4242L, 7u));
+            stand.RemoveString(StringExtensionMethods.GetStableHashCode(MountedPieceLink.ParentKey + "_persistentId"));
+            File.WriteAllText(migration, $"# worldId={ZNet.instance.GetWorldUID()};\n{ZNet.instance.GetWorldName()}\t4242:7\tyard\tlead\n");
+            Do("save");
+            Host.Dispose();
+            try
+            {
+                Host = new GameHost(world);
+                Do("wait 1");
+                Assert.Same(Get<TrainCar>(7), Get<MountedPieceLink>(9).Car);
+                Assert.Equal(Get<ZNetView>(7).GetZDO().m_uid, Get<ZNetView>(9).GetZDO().GetZDOID(MountedPieceLink.ParentKey));
+            }
+            finally
+            {
+                File.Delete(migration);
+                File.Delete(world);
+            }
+        }
+    }
+}
