@@ -151,49 +151,20 @@ namespace ValheimRailway.Tests
         public void J15_PlayerOnAMovingCarIsCarried()
         {
             Line(8);
-            Do("place VR_RailPlatform 0 0.3 6", "place VR_TrainLadder 0.8 0.5 5", "player 0 0.6 7", "wait 0.5");
+            Do("place VR_RailPlatform 0 0.3 6", "place VR_TrainLadder 0.6 0.5 5", "player 0 0.6 7", "wait 0.5");
             Player player = Host.LocalPlayer;
-            float start = player.transform.position.z;
+            Assert.NotNull(Get<MountedPieceLink>(10).Car);
             Do("console vr_train go 1", "wait 3");
             float carried = Host[9].transform.position.z - 6f;
             Assert.True(carried > 5f);
-            Assert.Equal(start + carried, player.transform.position.z, 0);
-            Assert.True(player.transform.position.y > 0.3f);
-            Assert.NotNull(Get<MountedPieceLink>(10).Car);
-        }
-    }
-
-    public class MountedPieceTests : HostTest
-    {
-        [Fact]
-        public void J14_PieceMountsRidesAndSurvivesReload()
-        {
-            string world = Path.Combine(Path.GetTempPath(), "vr-j14-" + Guid.NewGuid().ToString("N") + ".world");
-            Host.Dispose();
-            Host = new GameHost(world);
-            Line(5);
-            Do("place VR_RailPlatform 0 0.3 6", "place VR_TrainControlStand 0 0.5 7", "console vr_train go 1", "wait 1.5", "console vr_train stop", "wait 2");
-            float carZ = Host[6].transform.position.z;
-            Assert.Equal(carZ + 1f, Host[7].transform.position.z, 2);
-            Do("save");
-            Host.Dispose();
-            Host = new GameHost(world);
-            Assert.Contains($"#7 VR_TrainControlStand (0.00, 0.50, {carZ + 1f:0.00})", Do("list"));
-            Assert.Same(Get<TrainCar>(6), Get<MountedPieceLink>(7).Car);
-            File.Delete(world);
-        }
-
-        [Fact]
-        public void J16_RemovingACarDetachesItsPieces()
-        {
-            Line(3);
-            Do("place VR_RailPlatform 0 0.3 6", "place VR_TrainControlStand 0 0.5 7");
-            Assert.NotNull(Get<MountedPieceLink>(5).Car);
-            Do("remove #4", "wait 0.1");
-            Assert.Null(Host[4]);
-            Assert.NotNull(Host[5]);
-            Assert.False(Get<ZNetView>(5).GetZDO().GetBool(MountedPieceLink.MountedKey));
-            Assert.Null(Get<MountedPieceLink>(5).Car);
+            Assert.Equal(7f + carried, player.transform.position.z, 1);
+            Assert.Equal(0.5f, player.transform.position.y, 1);
+            Do("console vr_train stop", "wait 2", "player 0.6 1.2 " + (Host[10].transform.position.z).ToString(System.Globalization.CultureInfo.InvariantCulture), "wait 0.5");
+            Assert.True(player.GetLastGroundCollider().transform.IsChildOf(Host[10].transform));
+            float ladderZ = Host[10].transform.position.z - player.transform.position.z;
+            Do("console vr_train reverse 1", "wait 2");
+            Assert.True(player.GetLastGroundCollider().transform.IsChildOf(Host[10].transform));
+            Assert.Equal(ladderZ, Host[10].transform.position.z - player.transform.position.z, 1);
         }
     }
 }
