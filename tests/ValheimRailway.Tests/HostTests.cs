@@ -171,6 +171,43 @@ namespace ValheimRailway.Tests
 
 namespace ValheimRailway.Tests
 {
+    public class MountedPieceTests : HostTest
+    {
+        [Fact]
+        public void J14_PieceMountsRidesAndSurvivesReload()
+        {
+            string world = Path.Combine(Path.GetTempPath(), "vr-j14-" + Guid.NewGuid().ToString("N") + ".world");
+            Host.Dispose();
+            Host = new GameHost(world);
+            Line(5);
+            Do("place VR_RailPlatform 0 0.3 6", "place VR_TrainControlStand 0 0.5 7", "console vr_train go 1", "wait 1.5", "console vr_train stop", "wait 2");
+            float carZ = Host[6].transform.position.z;
+            Assert.Equal(carZ + 1f, Host[7].transform.position.z, 2);
+            Do("save");
+            Host.Dispose();
+            Host = new GameHost(world);
+            Assert.Contains($"#7 VR_TrainControlStand (0.00, 0.50, {carZ + 1f:0.00})", Do("list"));
+            Assert.Same(Get<TrainCar>(6), Get<MountedPieceLink>(7).Car);
+            File.Delete(world);
+        }
+
+        [Fact]
+        public void J16_RemovingACarDetachesItsPieces()
+        {
+            Line(3);
+            Do("place VR_RailPlatform 0 0.3 6", "place VR_TrainControlStand 0 0.5 7");
+            Assert.NotNull(Get<MountedPieceLink>(5).Car);
+            Do("remove #4", "wait 0.1");
+            Assert.Null(Host[4]);
+            Assert.NotNull(Host[5]);
+            Assert.False(Get<ZNetView>(5).GetZDO().GetBool(MountedPieceLink.MountedKey));
+            Assert.Null(Get<MountedPieceLink>(5).Car);
+        }
+    }
+}
+
+namespace ValheimRailway.Tests
+{
     public class StationAndSwitchTests : HostTest
     {
         [Fact]

@@ -24,6 +24,15 @@ namespace ValheimRailway.Tests
             Assert.Equal(-12f, TrainSpeed.ClampSpeed(-30f, 6f));
         }
 
+        [Fact]
+        public void StationNamesAreCleaned()
+        {
+            Assert.Equal("Station", StationNameText.Clean("  "));
+            Assert.Equal("Station", StationNameText.Clean("<color=red></color>"));
+            Assert.Equal("North Gate", StationNameText.Clean(" North\t\u200B <i>Gate</i> "));
+            Assert.Equal(new string('x', 32), StationNameText.Clean(new string('x', 40)));
+        }
+
         private static Graph.Point P(double x, double z) { return new Graph.Point(x, 0, z); }
 
         private static Graph Junction(int? selection, out Graph.Rail stem, out Graph.Rail straight, out Graph.Rail curve)
