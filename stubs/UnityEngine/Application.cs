@@ -4,8 +4,6 @@ using System;
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-
-    public delegate void UnityAction<T0>(T0 arg0);
 }
 
 namespace UnityEngine
@@ -14,16 +12,6 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static bool isPlaying => true;
-
-        public static bool isEditor => false;
-
-        public static bool isBatchMode => false;
-
-        public static bool isFocused => true;
-
-        public static int targetFrameRate { get; set; } = -1;
-
         public static event UnityAction onBeforeRender;
 
         public static event Action quitting;

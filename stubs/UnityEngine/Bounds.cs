@@ -42,8 +42,6 @@ namespace UnityEngine
             m_Extents += new Vector3(amount, amount, amount);
         }
 
-        public void Expand(Vector3 amount) { m_Extents += amount * 0.5f; }
-
         public bool Contains(Vector3 point)
         {
             Vector3 lo = min;
@@ -57,55 +55,11 @@ namespace UnityEngine
             return aMin.x <= bMax.x && aMax.x >= bMin.x && aMin.y <= bMax.y && aMax.y >= bMin.y && aMin.z <= bMax.z && aMax.z >= bMin.z;
         }
 
-        public Vector3 ClosestPoint(Vector3 point) { return Vector3.Max(min, Vector3.Min(max, point)); }
-
-        public float SqrDistance(Vector3 point) { return (ClosestPoint(point) - point).sqrMagnitude; }
-
-        public bool IntersectRay(Ray ray)
-        {
-            float distance;
-            return IntersectRay(ray, out distance);
-        }
-
-        public bool IntersectRay(Ray ray, out float distance)
-        {
-            Vector3 lo = min, hi = max, o = ray.origin, d = ray.direction;
-            float tMin = float.NegativeInfinity;
-            float tMax = float.PositiveInfinity;
-            distance = 0f;
-            for (int axis = 0; axis < 3; axis++)
-            {
-                if (Math.Abs(d[axis]) < 1E-12f)
-                {
-                    if (o[axis] < lo[axis] || o[axis] > hi[axis]) return false;
-                    continue;
-                }
-                float t1 = (lo[axis] - o[axis]) / d[axis];
-                float t2 = (hi[axis] - o[axis]) / d[axis];
-                if (t1 > t2)
-                {
-                    float swap = t1;
-                    t1 = t2;
-                    t2 = swap;
-                }
-                tMin = Math.Max(tMin, t1);
-                tMax = Math.Min(tMax, t2);
-                if (tMin > tMax) return false;
-            }
-            if (tMax < 0f) return false;
-            distance = tMin;
-            return true;
-        }
-
-        public static bool operator ==(Bounds lhs, Bounds rhs) { return lhs.center == rhs.center && lhs.extents == rhs.extents; }
-        public static bool operator !=(Bounds lhs, Bounds rhs) { return !(lhs == rhs); }
-
         public bool Equals(Bounds other) { return m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents); }
         public override bool Equals(object other) { return other is Bounds b && Equals(b); }
         public override int GetHashCode() { return m_Center.GetHashCode() ^ (m_Extents.GetHashCode() << 2); }
 
         public override string ToString() { return ToString(null, null); }
-        public string ToString(string format) { return ToString(format, null); }
 
         public string ToString(string format, IFormatProvider formatProvider)
         {

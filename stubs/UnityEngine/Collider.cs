@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum PhysicsMaterialCombine { Average = 0, Multiply = 1, Minimum = 2, Maximum = 3 }
+    public enum PhysicsMaterialCombine { Average = 0, Multiply = 1, Minimum = 2 }
 
     public class PhysicsMaterial : Object
     {
@@ -20,11 +20,7 @@ namespace UnityEngine
 
         public float staticFriction { get; set; } = 0.6f;
 
-        public float bounciness { get; set; }
-
         public PhysicsMaterialCombine frictionCombine { get; set; }
-
-        public PhysicsMaterialCombine bounceCombine { get; set; }
     }
 
     public class Collider : Component
@@ -35,10 +31,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
 
         public bool isTrigger { get; set; }
-
-        public float contactOffset { get; set; } = 0.01f;
-
-        public bool providesContacts { get; set; }
 
         public PhysicsMaterial sharedMaterial
         {
@@ -85,15 +77,6 @@ namespace UnityEngine
         public Bounds bounds => IsLive && TryGetShape(out PhysicsShape shape) ? shape.Bounds : new Bounds(Vector3.zero, Vector3.zero);
 
         internal bool IsLive => !m_Destroyed && enabled && m_GameObject.activeInHierarchy;
-
-        public Vector3 ClosestPoint(Vector3 position) => TryGetShape(out PhysicsShape shape) ? shape.ClosestPoint(position) : position;
-
-        public Vector3 ClosestPointOnBounds(Vector3 position)
-        {
-            Bounds b = bounds;
-            Vector3 min = b.center - b.extents, max = b.center + b.extents;
-            return new Vector3(Mathf.Clamp(position.x, min.x, max.x), Mathf.Clamp(position.y, min.y, max.y), Mathf.Clamp(position.z, min.z, max.z));
-        }
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {

@@ -15,20 +15,11 @@ namespace UnityEngine
         internal static readonly List<Rigidbody> s_Bodies = new List<Rigidbody>();
         private static readonly List<KeyValuePair<Object, double>> s_PendingDestroys = new List<KeyValuePair<Object, double>>();
         private static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
-        private static readonly List<Invocation> s_Invokes = new List<Invocation>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_Methods = new Dictionary<(Type, string), MethodInfo>();
         private static readonly Dictionary<Type, int> s_Orders = new Dictionary<Type, int>();
         private static MonoBehaviour[] s_Ordered;
         private static long s_FixedSteps;
         private static bool s_InEndOfFrame;
-
-        private sealed class Invocation
-        {
-            public MonoBehaviour Owner;
-            public string Method;
-            public double Time;
-            public float Repeat;
-        }
 
         public static void RunFrame(float deltaTime)
         {
@@ -50,7 +41,6 @@ namespace UnityEngine
             }
             StartPass();
             Phase("Update");
-            RunInvokes();
             StepCoroutines(Coroutine.Wait.Frame);
             Phase("LateUpdate");
             Application.BeforeRender();
@@ -76,7 +66,6 @@ namespace UnityEngine
             s_Ordered = null;
             s_PendingDestroys.Clear();
             s_Coroutines.Clear();
-            s_Invokes.Clear();
             s_FixedSteps = 0;
             Time.Reset();
             Application.ResetEvents();
@@ -340,8 +329,6 @@ namespace UnityEngine
         {
             o.m_Destroyed = true;
             Unregister(o);
-            if (o is MonoBehaviour behaviour)
-                s_Invokes.RemoveAll(i => ReferenceEquals(i.Owner, behaviour));
         }
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
@@ -443,43 +430,6 @@ namespace UnityEngine
                     default:
                         return;
                 }
-            }
-        }
-
-        internal static void ScheduleInvoke(MonoBehaviour owner, string method, float delay, float repeat)
-        {
-            if (FindMethod(owner.GetType(), method) == null)
-            {
-                Debug.LogError("Trying to Invoke method: " + owner.GetType().Name + "." + method + " couldn't be called.");
-                return;
-            }
-            s_Invokes.Add(new Invocation { Owner = owner, Method = method, Time = Time.timeAsDouble + Math.Max(0f, delay), Repeat = repeat });
-        }
-
-        internal static void CancelInvokes(MonoBehaviour owner, string method)
-        {
-            s_Invokes.RemoveAll(i => ReferenceEquals(i.Owner, owner) && (method == null || i.Method == method));
-        }
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-        {
-            return s_Invokes.Any(i => ReferenceEquals(i.Owner, owner) && (method == null || i.Method == method));
-        }
-
-        private static void RunInvokes()
-        {
-            foreach (Invocation invocation in s_Invokes.ToArray())
-            {
-                if (invocation.Time > Time.timeAsDouble || !s_Invokes.Contains(invocation))
-                    continue;
-                MonoBehaviour owner = invocation.Owner;
-                if (!Object.IsAlive(owner) || !owner.gameObject.activeInHierarchy)
-                    continue;
-                if (invocation.Repeat > 0f)
-                    invocation.Time += invocation.Repeat;
-                else
-                    s_Invokes.Remove(invocation);
-                Send(owner, invocation.Method);
             }
         }
     }

@@ -13,32 +13,6 @@ namespace UnityEngine
             "weapon", "blocker", "pathblocker", "", "vehicle", "WaterVolume", "", "",
         };
 
-        private int m_Mask;
-
-        public int value
-        {
-            get => m_Mask;
-            set => m_Mask = value;
-        }
-
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(s_Names, layerName);
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_Names[layer] : "";
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (string name in layerNames)
-            {
-                int layer = NameToLayer(name);
-                if (layer >= 0)
-                    mask |= 1 << layer;
-            }
-            return mask;
-        }
     }
 }

@@ -7,10 +7,6 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    public enum FindObjectsInactive { Exclude = 0, Include = 1 }
-
-    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
-
     public class Object
     {
         private static int s_NextInstanceID;
@@ -52,29 +48,13 @@ namespace UnityEngine
 
         public static Object Instantiate(Object original) => Clone(original, null, true, false, default, default);
 
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, false, default, default);
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) =>
-            Clone(original, parent, instantiateInWorldSpace, false, default, default);
-
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) =>
             Clone(original, null, false, true, position, rotation);
 
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) =>
-            Clone(original, parent, false, true, position, rotation);
-
         public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent);
-
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            (T)Instantiate((Object)original, parent, worldPositionStays);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Instantiate((Object)original, position, rotation);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Instantiate((Object)original, position, rotation, parent);
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
 
@@ -84,10 +64,6 @@ namespace UnityEngine
                 EngineLoop.ScheduleDestroy(obj, Time.timeAsDouble + Math.Max(0f, t));
         }
 
-        public static void DestroyImmediate(Object obj) => EngineLoop.DestroyNow(obj);
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => EngineLoop.DestroyNow(obj);
-
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
@@ -95,22 +71,7 @@ namespace UnityEngine
                 go.transform.root.gameObject.m_DontDestroyOnLoad = true;
         }
 
-        public static T[] FindObjectsOfType<T>() where T : Object => FindAll<T>(false);
-
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindAll<T>(includeInactive);
-
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindAll<T>(false);
-
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
-            FindAll<T>(findObjectsInactive == FindObjectsInactive.Include);
-
         public static T FindObjectOfType<T>() where T : Object => First(FindAll<T>(false));
-
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => First(FindAll<T>(includeInactive));
-
-        public static T FindFirstObjectByType<T>() where T : Object => First(FindAll<T>(false));
-
-        public static T FindAnyObjectByType<T>() where T : Object => First(FindAll<T>(false));
 
         private static T First<T>(T[] found) => found.Length > 0 ? found[0] : default;
 

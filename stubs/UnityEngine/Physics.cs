@@ -25,17 +25,6 @@ namespace UnityEngine
         public float distance { get; set; }
 
         public Collider collider => m_Collider;
-
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-
-        public Transform transform
-        {
-            get
-            {
-                Rigidbody body = rigidbody;
-                return body != null ? body.transform : m_Collider != null ? m_Collider.transform : null;
-            }
-        }
     }
 
     public static class Physics
@@ -51,33 +40,14 @@ namespace UnityEngine
 
         public static bool queriesHitTriggers { get; set; } = true;
 
-        public static bool autoSyncTransforms { get; set; }
-
         // Queries read the transforms directly, so there is nothing to flush.
         public static void SyncTransforms()
         {
         }
 
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
-        {
-            var key = PairKey(collider1, collider2);
-            if (ignore)
-                s_IgnoredPairs.Add(key);
-            else
-                s_IgnoredPairs.Remove(key);
-        }
-
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => s_IgnoredPairs.Contains(PairKey(collider1, collider2));
 
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            SetBit(layer1, layer2, ignore);
-            SetBit(layer2, layer1, ignore);
-        }
-
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => (s_IgnoredLayers[layer1] & (1 << layer2)) != 0;
-
-        private static void SetBit(int a, int b, bool on) => s_IgnoredLayers[a] = on ? s_IgnoredLayers[a] | (1 << b) : s_IgnoredLayers[a] & ~(1 << b);
 
         private static (int, int) PairKey(Collider a, Collider b) =>
             a.GetInstanceID() < b.GetInstanceID() ? (a.GetInstanceID(), b.GetInstanceID()) : (b.GetInstanceID(), a.GetInstanceID());
@@ -90,39 +60,9 @@ namespace UnityEngine
             queriesHitTriggers = true;
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default;
-            bool found = false;
-            foreach (RaycastHit hit in Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction))
-            {
-                if (!found || hit.distance < hitInfo.distance)
-                    hitInfo = hit;
-                found = true;
-            }
-            return found;
-        }
-
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
@@ -137,69 +77,9 @@ namespace UnityEngine
             return count;
         }
 
-        // Sphere-traced along the ray against each shape's exact distance; shapes the sphere starts in are skipped, as in Unity.
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default;
-            if (direction.sqrMagnitude < 1e-12f)
-                return false;
-            Vector3 d = direction.normalized;
-            bool found = false;
-            foreach (Collider collider in EngineLoop.s_Colliders)
-            {
-                if (!Accepts(collider, layerMask, queryTriggerInteraction) || !collider.TryGetShape(out PhysicsShape shape)
-                    || shape.Distance(origin, out _) <= radius)
-                    continue;
-                float t = 0f;
-                for (int i = 0; i < 128 && t <= maxDistance; i++)
-                {
-                    float gap = shape.Distance(origin + d * t, out Vector3 normal) - radius;
-                    if (gap < 1e-4f)
-                    {
-                        if (!found || t < hitInfo.distance)
-                            hitInfo = new RaycastHit(shape.ClosestPoint(origin + d * t), normal, t, collider);
-                        found = true;
-                        break;
-                    }
-                    t += gap;
-                }
-            }
-            return found;
-        }
-
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Overlap(PhysicsShape.Box(center, orientation, Vector3.one, Vector3.zero, halfExtents * 2f), layerMask, queryTriggerInteraction).ToArray();
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity);
-
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results) =>
-            OverlapBoxNonAlloc(center, halfExtents, results, Quaternion.identity);
-
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation,
             int mask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Fill(Overlap(PhysicsShape.Box(center, orientation, Vector3.one, Vector3.zero, halfExtents * 2f), mask, queryTriggerInteraction), results);
-
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layermask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Overlap(PhysicsShape.Box(center, orientation, Vector3.one, Vector3.zero, halfExtents * 2f), layermask, queryTriggerInteraction).Count > 0;
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Overlap(PhysicsShape.Capsule(position, position, radius, Quaternion.identity), layerMask, queryTriggerInteraction).ToArray();
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(Overlap(PhysicsShape.Capsule(position, position, radius, Quaternion.identity), layerMask, queryTriggerInteraction), results);
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Overlap(PhysicsShape.Capsule(position, position, radius, Quaternion.identity), layerMask, queryTriggerInteraction).Count > 0;
 
         // Concave mesh colliders are not answered, as in Unity; the poses given replace the transforms' (scale stays the transform's).
         public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA,
@@ -375,15 +255,6 @@ namespace UnityEngine
             float coordinate = axis == 0 ? l.x : axis == 1 ? l.y : l.z;
             normal = Axis(axis) * (coordinate >= 0f ? 1f : -1f);
             return axis == 0 ? q.x : axis == 1 ? q.y : q.z;
-        }
-
-        public Vector3 ClosestPoint(Vector3 p)
-        {
-            if (IsBox)
-                return Center + Rotation * ClampToBox(Quaternion.Inverse(Rotation) * (p - Center));
-            Vector3 s = ClosestOnSegment(A, B, p);
-            Vector3 diff = p - s;
-            return diff.magnitude <= Radius ? p : s + diff.normalized * Radius;
         }
 
         private Vector3 ClampToBox(Vector3 l) =>

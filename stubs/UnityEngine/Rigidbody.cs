@@ -5,9 +5,9 @@ namespace UnityEngine
 {
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
 
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
+    public enum RigidbodyInterpolation { None = 0, Interpolate = 1 }
 
-    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
+    public enum CollisionDetectionMode { Discrete = 0, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
 
     [Flags]
     public enum RigidbodyConstraints
@@ -19,9 +19,6 @@ namespace UnityEngine
         FreezeRotationX = 16,
         FreezeRotationY = 32,
         FreezeRotationZ = 64,
-        FreezePosition = 14,
-        FreezeRotation = 112,
-        FreezeAll = 126,
     }
 
     public sealed class Rigidbody : Component
@@ -49,35 +46,13 @@ namespace UnityEngine
 
         public float angularDamping { get; set; } = 0.05f;
 
-        public float drag
-        {
-            get => linearDamping;
-            set => linearDamping = value;
-        }
-
-        public float angularDrag
-        {
-            get => angularDamping;
-            set => angularDamping = value;
-        }
-
         public float maxAngularVelocity { get; set; } = 50f;
-
-        public float maxDepenetrationVelocity { get; set; } = 1e10f;
-
-        public float sleepThreshold { get; set; } = 0.005f;
 
         public RigidbodyInterpolation interpolation { get; set; }
 
         public CollisionDetectionMode collisionDetectionMode { get; set; }
 
         public RigidbodyConstraints constraints { get; set; }
-
-        public bool freezeRotation
-        {
-            get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation;
-            set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation;
-        }
 
         public Vector3 position
         {
@@ -99,22 +74,6 @@ namespace UnityEngine
             {
                 if (!isKinematic)
                     m_Velocity = value;
-            }
-        }
-
-        public Vector3 velocity
-        {
-            get => linearVelocity;
-            set => linearVelocity = value;
-        }
-
-        public Vector3 angularVelocity
-        {
-            get => m_AngularVelocity;
-            set
-            {
-                if (!isKinematic)
-                    m_AngularVelocity = value;
             }
         }
 
@@ -147,8 +106,6 @@ namespace UnityEngine
 
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
 
-        public void ResetCenterOfMass() => m_CenterOfMassSet = false;
-
         public void MovePosition(Vector3 position)
         {
             m_TargetPosition = position;
@@ -165,12 +122,6 @@ namespace UnityEngine
         {
             if (!isKinematic)
                 m_PendingVelocity += VelocityChange(force, mode);
-        }
-
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            if (!isKinematic)
-                m_PendingAngular += VelocityChange(torque, mode);
         }
 
         private Vector3 VelocityChange(Vector3 value, ForceMode mode)
@@ -190,20 +141,6 @@ namespace UnityEngine
         }
 
         public Vector3 GetPointVelocity(Vector3 worldPoint) => m_Velocity + Vector3.Cross(m_AngularVelocity, worldPoint - worldCenterOfMass);
-
-        public Vector3 GetRelativePointVelocity(Vector3 relativePoint) => GetPointVelocity(transform.TransformPoint(relativePoint));
-
-        public void WakeUp()
-        {
-        }
-
-        public void Sleep()
-        {
-            m_Velocity = Vector3.zero;
-            m_AngularVelocity = Vector3.zero;
-        }
-
-        public bool IsSleeping() => false;
 
         internal bool IsSimulated => !m_Destroyed && gameObject.activeInHierarchy;
 

@@ -7,30 +7,19 @@ namespace UnityEngine
 {
     public enum FontStyle
     {
-        Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        BoldAndItalic = 3
+        Normal = 0
     }
 
     public enum TextAnchor
     {
         UpperLeft = 0,
-        UpperCenter = 1,
-        UpperRight = 2,
-        MiddleLeft = 3,
-        MiddleCenter = 4,
-        MiddleRight = 5,
-        LowerLeft = 6,
-        LowerCenter = 7,
-        LowerRight = 8
+        MiddleCenter = 4
     }
 
     public enum TextAlignment
     {
         Left = 0,
-        Center = 1,
-        Right = 2
+        Center = 1
     }
 
     public sealed class Font : Object
@@ -47,8 +36,6 @@ namespace UnityEngine
 
         public Material material { get; set; }
         public int fontSize { get; internal set; }
-        public bool dynamic { get; internal set; } = true;
-        public int lineHeight { get { return fontSize > 0 ? (int)Math.Round(fontSize * 1.15f) : 0; } }
     }
 
     public static class Resources

@@ -4,7 +4,7 @@ namespace UnityEngine
     public static class Time
     {
         private static double s_Time, s_FixedTime, s_Unscaled;
-        private static float s_DeltaTime, s_UnscaledDeltaTime;
+        private static float s_DeltaTime;
 
         public static float time => (float)timeAsDouble;
 
@@ -12,25 +12,13 @@ namespace UnityEngine
 
         public static float deltaTime => inFixedTimeStep ? fixedDeltaTime : s_DeltaTime;
 
-        public static float smoothDeltaTime => deltaTime;
-
-        public static float timeSinceLevelLoad => time;
-
         public static float fixedTime => (float)s_FixedTime;
-
-        public static double fixedTimeAsDouble => s_FixedTime;
 
         public static float fixedDeltaTime { get; set; } = 0.02f;
 
         public static float unscaledTime => (float)s_Unscaled;
 
-        public static double unscaledTimeAsDouble => s_Unscaled;
-
-        public static float unscaledDeltaTime => s_UnscaledDeltaTime;
-
         public static float realtimeSinceStartup => (float)s_Unscaled;
-
-        public static double realtimeSinceStartupAsDouble => s_Unscaled;
 
         public static int frameCount { get; private set; }
 
@@ -38,12 +26,9 @@ namespace UnityEngine
 
         public static float timeScale { get; set; } = 1f;
 
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
-
         internal static void BeginFrame(float deltaTime)
         {
             frameCount++;
-            s_UnscaledDeltaTime = deltaTime;
             s_Unscaled += deltaTime;
             s_DeltaTime = deltaTime * timeScale;
             s_Time += s_DeltaTime;
@@ -63,7 +48,7 @@ namespace UnityEngine
         internal static void Reset()
         {
             s_Time = s_FixedTime = s_Unscaled = 0;
-            s_DeltaTime = s_UnscaledDeltaTime = 0f;
+            s_DeltaTime = 0f;
             frameCount = 0;
             inFixedTimeStep = false;
             timeScale = 1f;
