@@ -8,14 +8,10 @@ namespace BepInEx
     {
         public BepInPlugin(string GUID, string Name, string Version)
         {
-            this.GUID = GUID;
             this.Name = Name;
-            this.Version = new Version(Version);
         }
 
-        public string GUID { get; protected set; }
         public string Name { get; protected set; }
-        public Version Version { get; protected set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -23,9 +19,6 @@ namespace BepInEx
     {
         public BepInDependency(string DependencyGUID)
         {
-            this.DependencyGUID = DependencyGUID;
         }
-
-        public string DependencyGUID { get; protected set; }
     }
 }

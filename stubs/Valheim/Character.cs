@@ -8,7 +8,6 @@ public class Character : MonoBehaviour
     private const float GroundContactGap = 0.05f;
     private static readonly RaycastHit[] s_groundHits = new RaycastHit[32];
 
-    public string m_name = "";
     public float m_speed = 4f;
     public float m_runSpeed = 7f;
     public float m_acceleration = 1f;
@@ -21,16 +20,13 @@ public class Character : MonoBehaviour
     protected Vector3 m_currentVel;
     protected bool m_groundContact;
     protected Vector3 m_groundContactNormal;
-    protected Vector3 m_groundContactPoint;
     protected Collider m_lowestContactCollider;
     protected Collider m_lastGroundCollider;
     protected Rigidbody m_lastGroundBody;
     protected Vector3 m_lastGroundNormal = Vector3.up;
-    protected Vector3 m_lastGroundPoint;
     protected float m_lastGroundTouch = 1000f;
     protected float m_groundForceTimer;
     protected bool m_slipping;
-    protected bool m_swimming;
 
     protected virtual void Awake()
     {
@@ -99,7 +95,6 @@ public class Character : MonoBehaviour
         }
         m_groundContact = true;
         m_lowestContactCollider = best;
-        m_groundContactPoint = point;
         m_groundContactNormal = normal;
         Vector3 velocity = m_body.linearVelocity;
         Vector3 groundVelocity = best != null && best.attachedRigidbody != null
@@ -121,7 +116,6 @@ public class Character : MonoBehaviour
             return;
         m_lastGroundCollider = m_lowestContactCollider;
         m_lastGroundNormal = m_groundContactNormal;
-        m_lastGroundPoint = m_groundContactPoint;
         m_lastGroundBody = m_lastGroundCollider != null ? m_lastGroundCollider.attachedRigidbody : null;
         m_lastGroundTouch = 0f;
         m_slipping = Vector3.Angle(m_lastGroundNormal, Vector3.up) > m_maxSlope;
@@ -198,11 +192,6 @@ public class Character : MonoBehaviour
         vel.z += (target.z - vel.z) * control;
     }
 
-    public void SetMoveDir(Vector3 dir)
-    {
-        m_moveDir = Vector3.ClampMagnitude(dir, 1f);
-    }
-
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool log = false)
     {
     }
@@ -229,7 +218,7 @@ public class Character : MonoBehaviour
 
     public bool IsSwimming()
     {
-        return m_swimming;
+        return false;
     }
 
     public virtual bool IsDead()

@@ -3,5 +3,4 @@ using UnityEngine;
 
 public class Door : MonoBehaviour
 {
-    public string m_name = "Door";
 }

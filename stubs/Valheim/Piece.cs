@@ -4,8 +4,6 @@ using UnityEngine;
 
 public class Piece : MonoBehaviour
 {
-    public string m_name = "";
-    public string m_description = "";
     public bool m_canBeRemoved = true;
     private ZNetView m_nview;
     private long m_creator;

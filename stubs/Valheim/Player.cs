@@ -11,8 +11,6 @@ public class Player : Humanoid
     private bool m_attached;
     private Transform m_attachPoint;
     private Vector3 m_detachOffset;
-    private bool m_teleporting;
-    private bool m_debugFly;
 
     protected override void Awake()
     {
@@ -61,16 +59,6 @@ public class Player : Humanoid
     {
         ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
         return zdo != null && zdo.GetBool("dead", false);
-    }
-
-    public override bool IsTeleporting()
-    {
-        return m_teleporting;
-    }
-
-    public override bool IsDebugFlying()
-    {
-        return m_debugFly;
     }
 
     public override bool IsAttached()

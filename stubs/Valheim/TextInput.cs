@@ -23,11 +23,6 @@ public class TextInput : MonoBehaviour
         s_instance = this;
     }
 
-    public static bool IsVisible()
-    {
-        return s_instance != null && s_instance.m_queuedSign != null;
-    }
-
     public void RequestText(TextReceiver sign, string topic, int charLimit)
     {
         m_queuedSign = sign;

@@ -22,13 +22,13 @@ public static class VanillaPrefabs
             prefabs.Add(s_root.transform.GetChild(i).gameObject);
     }
 
-    private static GameObject NewPiece(string name, string displayName, Vector3 size)
+    private static GameObject NewPiece(string name, Vector3 size)
     {
         GameObject go = new GameObject(name);
         go.transform.SetParent(s_root.transform, false);
         go.layer = LayerMask.NameToLayer("piece");
         go.AddComponent<ZNetView>().m_persistent = true;
-        go.AddComponent<Piece>().m_name = displayName;
+        go.AddComponent<Piece>();
         go.AddComponent<WearNTear>();
         BoxCollider box = go.AddComponent<BoxCollider>();
         box.size = size;
@@ -47,19 +47,19 @@ public static class VanillaPrefabs
 
     private static void BuildChair()
     {
-        GameObject go = NewPiece("piece_chair", "Chair", new Vector3(0.6f, 0.5f, 0.6f));
+        GameObject go = NewPiece("piece_chair", new Vector3(0.6f, 0.5f, 0.6f));
         go.AddComponent<Chair>().m_attachPoint = Child(go, "attachpoint", new Vector3(0f, 0.5f, 0f));
     }
 
     private static void BuildBed()
     {
-        GameObject go = NewPiece("bed", "Bed", new Vector3(1.2f, 0.5f, 2.2f));
+        GameObject go = NewPiece("bed", new Vector3(1.2f, 0.5f, 2.2f));
         go.AddComponent<Bed>().m_spawnPoint = Child(go, "spawnpoint", new Vector3(0f, 0.5f, 0f));
     }
 
     private static void BuildChest()
     {
-        GameObject go = NewPiece("piece_chest_wood", "Chest", new Vector3(1.5f, 0.8f, 0.9f));
+        GameObject go = NewPiece("piece_chest_wood", new Vector3(1.5f, 0.8f, 0.9f));
         Container container = go.AddComponent<Container>();
         container.m_closed = Child(go, "closed", Vector3.zero).gameObject;
         container.m_open = Child(go, "open", Vector3.zero).gameObject;
@@ -73,7 +73,7 @@ public static class VanillaPrefabs
 
     private static void BuildGuardStone()
     {
-        GameObject go = NewPiece("guard_stone", "Guard stone", new Vector3(0.6f, 1.6f, 0.6f));
+        GameObject go = NewPiece("guard_stone", new Vector3(0.6f, 1.6f, 0.6f));
         PrivateArea area = go.AddComponent<PrivateArea>();
         area.m_name = "Guard stone";
         area.m_radius = 32f;

@@ -4,7 +4,6 @@ using UnityEngine;
 public class WearNTear : MonoBehaviour
 {
     public bool m_noSupportWear = true;
-    public bool m_supports = true;
     private ZNetView m_nview;
 
     private void Awake()

@@ -45,7 +45,6 @@ public class ZDO
     }
 
     public long GetOwner() { return m_owner; }
-    public bool HasOwner() { return m_owner != 0L; }
     public bool IsOwner() { return m_owner == ZDOMan.GetSessionID(); }
 
     public void SetOwner(long uid)
@@ -115,7 +114,6 @@ public class ZDO
     public void Set(string name, string value) { Set(name.GetStableHashCode(), value); }
     public void Set(string name, Vector3 value) { Set(name.GetStableHashCode(), value); }
     public void Set(string name, Quaternion value) { Set(name.GetStableHashCode(), value); }
-    public void Set(string name, byte[] value) { Set(name.GetStableHashCode(), value); }
     public void Set(string name, ZDOID id) { Set(GetHashZDOID(name), id); }
 
     public void Set(KeyValuePair<int, int> hashPair, ZDOID id)
@@ -129,7 +127,6 @@ public class ZDO
     public void Set(int hash, long value) { Changed(ZDOExtraData.Store<long>.Set(m_uid, hash, value)); }
     public void Set(int hash, Vector3 value) { Changed(ZDOExtraData.Store<Vector3>.Set(m_uid, hash, value)); }
     public void Set(int hash, Quaternion value) { Changed(ZDOExtraData.Store<Quaternion>.Set(m_uid, hash, value)); }
-    public void Set(int hash, byte[] value) { Changed(ZDOExtraData.Store<byte[]>.Set(m_uid, hash, value)); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Set(int hash, bool value)
@@ -164,7 +161,6 @@ public class ZDO
     public bool GetVec3(int hash, out Vector3 value) { return ZDOExtraData.Store<Vector3>.TryGet(m_uid, hash, out value); }
     public Quaternion GetQuaternion(string name, Quaternion defaultValue) { return GetQuaternion(name.GetStableHashCode(), defaultValue); }
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) { return Get(hash, defaultValue); }
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) { return Get(name.GetStableHashCode(), defaultValue); }
     public ZDOID GetZDOID(string name) { return GetZDOID(GetHashZDOID(name)); }
 
     public ZDOID GetZDOID(KeyValuePair<int, int> hashPair)
@@ -182,11 +178,7 @@ public class ZDO
 
     public bool RemoveFloat(string name) { return RemoveFloat(name.GetStableHashCode()); }
     public bool RemoveFloat(int hash) { return Removed(ZDOExtraData.Store<float>.Remove(m_uid, hash)); }
-    public bool RemoveInt(string name) { return RemoveInt(name.GetStableHashCode()); }
-    public bool RemoveInt(int hash) { return Removed(ZDOExtraData.Store<int>.Remove(m_uid, hash)); }
-    public bool RemoveLong(string name) { return RemoveLong(name.GetStableHashCode()); }
     public bool RemoveLong(int hash) { return Removed(ZDOExtraData.Store<long>.Remove(m_uid, hash)); }
-    public bool RemoveString(string name) { return RemoveString(name.GetStableHashCode()); }
     public bool RemoveString(int hash) { return Removed(ZDOExtraData.Store<string>.Remove(m_uid, hash)); }
     public bool RemoveVec3(string name) { return RemoveVec3(name.GetStableHashCode()); }
     public bool RemoveVec3(int hash) { return Removed(ZDOExtraData.Store<Vector3>.Remove(m_uid, hash)); }

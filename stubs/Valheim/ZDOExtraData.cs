@@ -6,13 +6,8 @@ public static class ZDOExtraData
 {
     public enum Type
     {
-        Float,
-        Vec3,
-        Quat,
-        Int,
-        Long,
-        String,
-        ByteArray
+        Long = 4,
+        String = 5
     }
 
     internal static class Store<T>
@@ -94,13 +89,8 @@ public static class ZDOExtraData
         List<ZDOID> result = new List<ZDOID>();
         switch (type)
         {
-            case Type.Float: Store<float>.Collect(hash, result); break;
-            case Type.Vec3: Store<Vector3>.Collect(hash, result); break;
-            case Type.Quat: Store<Quaternion>.Collect(hash, result); break;
-            case Type.Int: Store<int>.Collect(hash, result); break;
             case Type.Long: Store<long>.Collect(hash, result); break;
             case Type.String: Store<string>.Collect(hash, result); break;
-            case Type.ByteArray: Store<byte[]>.Collect(hash, result); break;
         }
         return result;
     }

@@ -16,9 +16,6 @@ public class ZNet : MonoBehaviour
     private string m_worldName = "RailwayWorld";
     private long m_worldUID;
     private double m_netTime;
-    private bool m_worldLoaded;
-    private Vector3 m_referencePosition = Vector3.zero;
-    private ZDOID m_characterID = ZDOID.None;
 
     public static ZNet instance => s_instance;
 
@@ -26,7 +23,7 @@ public class ZNet : MonoBehaviour
     {
         get
         {
-            if (m_characterID.IsNone() && Player.m_localPlayer != null)
+            if (Player.m_localPlayer != null)
             {
                 ZNetView view = Player.m_localPlayer.GetComponent<ZNetView>();
                 if (view != null && view.IsValid())
@@ -34,7 +31,7 @@ public class ZNet : MonoBehaviour
                     return view.GetZDO().m_uid;
                 }
             }
-            return m_characterID;
+            return ZDOID.None;
         }
     }
 
@@ -95,12 +92,6 @@ public class ZNet : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnWorldSaveLoaded()
     {
-        m_worldLoaded = true;
-    }
-
-    public bool IsWorldLoadedFromSave()
-    {
-        return m_worldLoaded;
     }
 
     // Saves the world file (world name, uid, game time and every persistent ZDO).
@@ -129,11 +120,6 @@ public class ZNet : MonoBehaviour
         return true;
     }
 
-    public bool IsDedicated()
-    {
-        return false;
-    }
-
     public static long GetUID()
     {
         return ZDOMan.GetSessionID();
@@ -152,11 +138,6 @@ public class ZNet : MonoBehaviour
     public DateTime GetTime()
     {
         return new DateTime((long)(m_netTime * 1000.0 * 10000.0));
-    }
-
-    public double GetTimeSeconds()
-    {
-        return m_netTime;
     }
 
     public List<ZNetPeer> GetPeers()
@@ -207,19 +188,9 @@ public class ZNet : MonoBehaviour
         return null;
     }
 
-    public void SetCharacterID(ZDOID id)
-    {
-        m_characterID = id;
-    }
-
-    public void SetReferencePosition(Vector3 position)
-    {
-        m_referencePosition = position;
-    }
-
     public Vector3 GetReferencePosition()
     {
-        return Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : m_referencePosition;
+        return Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
     }
 
     public SimulationDistance GetSyncedSimulationDistance()

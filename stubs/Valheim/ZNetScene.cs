@@ -7,7 +7,6 @@ public class ZNetScene : MonoBehaviour
 {
     private static ZNetScene s_instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
-    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
     private readonly HashSet<ZDO> m_unwoken = new HashSet<ZDO>();
@@ -20,10 +19,6 @@ public class ZNetScene : MonoBehaviour
         s_instance = this;
         VanillaPrefabs.AddTo(m_prefabs);
         foreach (GameObject prefab in m_prefabs)
-        {
-            m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
-        }
-        foreach (GameObject prefab in m_nonNetViewPrefabs)
         {
             m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
         }
@@ -81,11 +76,6 @@ public class ZNetScene : MonoBehaviour
         return m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
     }
 
-    public int GetPrefabHash(GameObject go)
-    {
-        return GetPrefabName(go).GetStableHashCode();
-    }
-
     internal void AddInstance(ZDO zdo, ZNetView nview)
     {
         m_instances[zdo] = nview;
@@ -109,11 +99,6 @@ public class ZNetScene : MonoBehaviour
     public ZNetView FindInstance(ZDO zdo)
     {
         return m_instances.TryGetValue(zdo, out ZNetView view) && view != null ? view : null;
-    }
-
-    public bool HaveInstance(ZDO zdo)
-    {
-        return FindInstance(zdo) != null;
     }
 
     // Removes the object and, when this machine owns it, its ZDO for good.
@@ -162,11 +147,6 @@ public class ZNetScene : MonoBehaviour
     public static bool InActiveArea(Vector3 point, Vector3 refPoint)
     {
         return InActiveArea(ZoneSystem.GetZone(point), refPoint);
-    }
-
-    public static bool OutsideActiveArea(Vector3 point)
-    {
-        return ZNet.instance == null || !InActiveArea(point, ZNet.instance.GetReferencePosition());
     }
 
     // The zone is loaded and every object of its ZDOs exists.
@@ -235,7 +215,6 @@ public class ZNetScene : MonoBehaviour
         {
             return null;
         }
-        ZNetView.m_useInitZDO = true;
         ZNetView.m_initZDO = zdo;
         GameObject result = Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
         if (ZNetView.m_initZDO != null)
@@ -246,7 +225,6 @@ public class ZNetScene : MonoBehaviour
             Object.Destroy(result);
             result = null;
         }
-        ZNetView.m_useInitZDO = false;
         return result;
     }
 }

@@ -5,12 +5,9 @@ using UnityEngine;
 
 public class ZNetView : MonoBehaviour
 {
-    public static long Everybody = 0L;
-    internal static bool m_useInitZDO;
     internal static ZDO m_initZDO;
     internal static readonly List<ZNetView> s_beforeScene = new List<ZNetView>();
     public bool m_persistent;
-    public bool m_distant;
     private ZDO m_zdo;
     private Dictionary<int, RpcMethod> m_functions;
     private int m_functionsOwner;
@@ -92,11 +89,6 @@ public class ZNetView : MonoBehaviour
         return IsValid() && m_zdo.IsOwner();
     }
 
-    public bool HasOwner()
-    {
-        return IsValid() && m_zdo.HasOwner();
-    }
-
     public void ClaimOwnership()
     {
         if (IsValid() && !IsOwner())
@@ -105,21 +97,9 @@ public class ZNetView : MonoBehaviour
         }
     }
 
-    public void Destroy()
-    {
-        ZNetScene.instance.Destroy(gameObject);
-    }
-
     public void Register(string name, Action<long> f) { Functions[name.GetStableHashCode()] = new RpcMethod(f); }
     public void Register<T>(string name, Action<long, T> f) { Functions[name.GetStableHashCode()] = new RpcMethod(f); }
-    public void Register<T, U>(string name, Action<long, T, U> f) { Functions[name.GetStableHashCode()] = new RpcMethod(f); }
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) { Functions[name.GetStableHashCode()] = new RpcMethod(f); }
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) { Functions[name.GetStableHashCode()] = new RpcMethod(f); }
-
-    public void Unregister(string name)
-    {
-        Functions.Remove(name.GetStableHashCode());
-    }
 
     // To the object's owner.
     public void InvokeRPC(string method, params object[] parameters)
@@ -130,7 +110,7 @@ public class ZNetView : MonoBehaviour
         }
     }
 
-    // To one peer, or to everybody with ZNetView.Everybody.
+    // To one peer, or to everybody with ZRoutedRpc.Everybody.
     public void InvokeRPC(long targetID, string method, params object[] parameters)
     {
         if (IsValid())

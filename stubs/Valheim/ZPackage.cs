@@ -1,5 +1,4 @@
 // Stand-in for Valheim (assembly_valheim): ZPackage, the game's binary message/save buffer. Only what the mod, the host and the tests use.
-using System;
 using System.IO;
 using UnityEngine;
 
@@ -19,18 +18,6 @@ public class ZPackage
         : this()
     {
         m_writer.Write(data);
-        m_stream.Position = 0L;
-    }
-
-    public ZPackage(string base64)
-        : this(Convert.FromBase64String(base64))
-    {
-    }
-
-    public void Clear()
-    {
-        m_writer.Flush();
-        m_stream.SetLength(0L);
         m_stream.Position = 0L;
     }
 
@@ -57,11 +44,6 @@ public class ZPackage
         return m_stream.ToArray();
     }
 
-    public string GetBase64()
-    {
-        return Convert.ToBase64String(GetArray());
-    }
-
     public void Write(ZPackage pkg)
     {
         byte[] array = pkg.GetArray();
@@ -76,8 +58,6 @@ public class ZPackage
     }
 
     public void Write(byte data) { m_writer.Write(data); }
-    public void Write(sbyte data) { m_writer.Write(data); }
-    public void Write(char data) { m_writer.Write(data); }
     public void Write(bool data) { m_writer.Write(data); }
     public void Write(short data) { m_writer.Write(data); }
     public void Write(ushort data) { m_writer.Write(data); }
@@ -127,8 +107,6 @@ public class ZPackage
     }
 
     public byte ReadByte() { return m_reader.ReadByte(); }
-    public sbyte ReadSByte() { return m_reader.ReadSByte(); }
-    public char ReadChar() { return m_reader.ReadChar(); }
     public bool ReadBool() { return m_reader.ReadBoolean(); }
     public short ReadShort() { return m_reader.ReadInt16(); }
     public ushort ReadUShort() { return m_reader.ReadUInt16(); }

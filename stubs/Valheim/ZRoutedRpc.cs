@@ -7,9 +7,7 @@ public class ZRoutedRpc
 {
     public class RoutedRPCData
     {
-        public long m_msgID;
         public long m_senderPeerID;
-        public long m_targetPeerID;
         public ZDOID m_targetZDO = ZDOID.None;
         public int m_methodHash;
         public ZPackage m_parameters = new ZPackage();
@@ -20,7 +18,6 @@ public class ZRoutedRpc
     private readonly Dictionary<int, RpcMethod> m_functions = new Dictionary<int, RpcMethod>();
     private readonly bool m_server;
     private long m_id;
-    private int m_rpcMsgID = 1;
 
     public static ZRoutedRpc instance => s_instance;
 
@@ -43,11 +40,7 @@ public class ZRoutedRpc
         }
     }
 
-    public void Register(string name, Action<long> f) { m_functions[name.GetStableHashCode()] = new RpcMethod(f); }
-    public void Register<T>(string name, Action<long, T> f) { m_functions[name.GetStableHashCode()] = new RpcMethod(f); }
     public void Register<T, U>(string name, Action<long, T, U> f) { m_functions[name.GetStableHashCode()] = new RpcMethod(f); }
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions[name.GetStableHashCode()] = new RpcMethod(f); }
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) { m_functions[name.GetStableHashCode()] = new RpcMethod(f); }
 
     public void InvokeRoutedRPC(string methodName, params object[] parameters)
     {
@@ -62,9 +55,7 @@ public class ZRoutedRpc
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
     {
         RoutedRPCData data = new RoutedRPCData();
-        data.m_msgID = m_id + m_rpcMsgID++;
         data.m_senderPeerID = m_id;
-        data.m_targetPeerID = targetPeerID;
         data.m_targetZDO = targetZDO;
         data.m_methodHash = methodName.GetStableHashCode();
         ZRpc.Serialize(parameters, ref data.m_parameters);

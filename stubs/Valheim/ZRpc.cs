@@ -15,15 +15,8 @@ public class ZRpc
         return m_connected;
     }
 
-    public void Register(string name, Action<ZRpc> f) { m_functions[name.GetStableHashCode()] = new RpcMethod(f); }
     public void Register<T>(string name, Action<ZRpc, T> f) { m_functions[name.GetStableHashCode()] = new RpcMethod(f); }
     public void Register<T, U>(string name, Action<ZRpc, T, U> f) { m_functions[name.GetStableHashCode()] = new RpcMethod(f); }
-    public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) { m_functions[name.GetStableHashCode()] = new RpcMethod(f); }
-
-    public void Unregister(string name)
-    {
-        m_functions.Remove(name.GetStableHashCode());
-    }
 
     // There is no socket: nothing is sent while the connection is down, as in the game.
     public void Invoke(string method, params object[] parameters)
@@ -142,7 +135,6 @@ public class ZNetPeer
     public bool m_publicRefPos;
     public ZDOID m_characterID = ZDOID.None;
     public long m_playerID;
-    public string m_playerName = "";
     public SimulationDistance m_simulationDistance;
     public Dictionary<string, string> m_serverSyncedPlayerData = new Dictionary<string, string>();
 

@@ -48,11 +48,6 @@ public class ZoneSystem : MonoBehaviour
         return new Vector2i(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f));
     }
 
-    public static Vector3 GetZonePos(Vector2i id)
-    {
-        return new Vector3(id.x * 64f, 0f, id.y * 64f);
-    }
-
     // Zones are loaded exactly while they are in the active area around the reference position (the local player).
     public bool IsZoneLoaded(Vector3 point)
     {

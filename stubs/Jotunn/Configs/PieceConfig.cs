@@ -7,11 +7,5 @@ namespace Jotunn.Configs
         public string Description { get; set; } = string.Empty;
         public string PieceTable { get; set; } = string.Empty;
         public string Category { get; set; } = string.Empty;
-
-        public void Apply(Piece piece)
-        {
-            if (!string.IsNullOrEmpty(Name)) piece.m_name = Name;
-            if (!string.IsNullOrEmpty(Description)) piece.m_description = Description;
-        }
     }
 }

@@ -10,17 +10,9 @@ namespace Jotunn.Entities
         public CustomPiece(GameObject piecePrefab, bool fixReference, PieceConfig pieceConfig)
         {
             PiecePrefab = piecePrefab;
-            Piece = piecePrefab.GetOrAddComponent<Piece>();
-            FixReference = fixReference;
-            PieceTable = pieceConfig.PieceTable;
-            Category = pieceConfig.Category;
-            pieceConfig.Apply(Piece);
+            piecePrefab.GetOrAddComponent<Piece>();
         }
 
         public GameObject PiecePrefab { get; }
-        public Piece Piece { get; }
-        public bool FixReference { get; set; }
-        public string PieceTable { get; set; }
-        public string Category { get; set; }
     }
 }

@@ -5,19 +5,12 @@ namespace Jotunn.Utils
 {
     public enum CompatibilityLevel
     {
-        NotEnforced,
-        VersionCheckOnly,
-        EveryoneMustHaveMod,
-        ClientMustHaveMod,
-        ServerMustHaveMod
+        EveryoneMustHaveMod = 2
     }
 
     public enum VersionStrictness
     {
-        None,
-        Major,
-        Minor,
-        Patch
+        Patch = 3
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
@@ -25,11 +18,6 @@ namespace Jotunn.Utils
     {
         public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
         {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceSameVersion = enforceSameVersion;
         }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
     }
 }
