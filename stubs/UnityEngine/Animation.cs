@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (Unity engine): Animator and Animation. Data only: parameters are kept, nothing is animated. Only what the mod, the host and the tests use.
+// Stand-in for UnityEngine (Unity engine): Animator and Animation. Data only: nothing is animated. Only what the mod, the host and the tests use.
 
 namespace UnityEngine
 {

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (Unity engine): SceneManagement.Scene and SceneManager (one loaded scene, "main", plus DontDestroyOnLoad). Only what the mod, the host and the tests use.
+// Stand-in for UnityEngine (Unity engine): SceneManagement.Scene (one loaded scene, "main", plus DontDestroyOnLoad). Only what the mod, the host and the tests use.
 
 namespace UnityEngine.SceneManagement
 {
