@@ -57,8 +57,9 @@ namespace ValheimRailway.Tests
             TextWriter console = Console.Out;
             StringWriter log = new StringWriter();
             Console.SetOut(log);
-            Host = new GameHost();
+            new GameHost().Dispose();
             Console.SetOut(console);
+            Host = new GameHost();
             Assert.Contains("[Info   :Valheim Railway] Loaded Valheim Railway 0.7.5", log.ToString());
         }
 
