@@ -101,6 +101,7 @@ namespace ValheimRailway.Example
                     return;
                 case "player":
                     _player.TeleportTo(ReadVector(args, 0), _player.transform.rotation, false);
+                    Run(FrameTime);
                     return;
                 case "wait":
                     Run(float.Parse(args[0], CultureInfo.InvariantCulture));
@@ -139,7 +140,7 @@ namespace ValheimRailway.Example
             Player placer = by > 0 ? SpawnPlayer(long.Parse(args[by + 1], CultureInfo.InvariantCulture), "Player" + args[by + 1], new Vector3(0f, -500f, 0f)) : _player;
             HashSet<ZDO> before = new HashSet<ZDO>(_numbered);
             placer.PlacePiece(prefab.GetComponent<Piece>(), position, Quaternion.Euler(0f, yaw, 0f));
-            if (placer != _player) UnityEngine.Object.Destroy(placer.gameObject);
+            if (placer != _player) ZNetScene.instance.Destroy(placer.gameObject);
             Run(FrameTime);
             Number();
             for (int i = 0; i < _numbered.Count; i++)

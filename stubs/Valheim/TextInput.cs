@@ -1,4 +1,4 @@
-// Stand-in for Valheim (assembly_valheim): TextInput, the text prompt. The host answers it with Answer (stand-in only).
+// Stand-in for Valheim (assembly_valheim): TextInput, the text prompt; it opens showing the receiver's current text. The host answers it with Answer (stand-in only).
 using UnityEngine;
 
 public class TextInput : MonoBehaviour
@@ -27,7 +27,7 @@ public class TextInput : MonoBehaviour
     {
         m_queuedSign = sign;
         m_charLimit = charLimit;
-        System.Console.WriteLine("[text] " + topic);
+        System.Console.WriteLine("[text] " + topic + ": " + sign.GetText());
     }
 
     // Stand-in only: the player types text and presses Enter. False when no prompt is open.

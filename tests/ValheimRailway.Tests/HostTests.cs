@@ -121,6 +121,7 @@ namespace ValheimRailway.Tests
             Assert.Contains("[console] Train stopped.", Do("console vr_train brake"));
             Assert.Contains("[console] No second active platform was found.", Do("console vr_train couple"));
             Assert.Contains("[console] vr_train status | snap", Do("console vr_train help"));
+            Assert.Contains("[console] vr_train - Controls the nearest train: vr_train <status|", Do("console help"));
             Assert.Contains("Usage: vr_train go [-2..2]", Do("console vr_train go 3"));
             Assert.Contains("Usage: vr_train speed <-2..2>", Do("console vr_train speed"));
             Assert.Contains("Usage: vr_train forward [0..2]", Do("console vr_train forward -1"));
@@ -246,7 +247,7 @@ namespace ValheimRailway.Tests
             Do("wait 8");
             Assert.Equal(10f, Host[7].transform.position.z, 2);
             Assert.Equal(0f, Get<TrainConsist>(7).Speed, 3);
-            Assert.Contains("[text] Station name", Do("use #6 shift"));
+            Assert.Contains("[text] Station name: Station", Do("use #6 shift"));
             Assert.Contains("[message] Station named: Central Halt", Do("text <b>Central</b> Halt", "wait 0.5"));
             Assert.StartsWith("Central Halt: Central Halt\n", Do("hover #6"));
         }
@@ -279,7 +280,7 @@ namespace ValheimRailway.Tests
         [Fact]
         public void J18_GuardStonesRefuseOtherPlayersButNotTheirCreator()
         {
-            foreach (string placer in new[] { " by 42", "" })
+            foreach (string placer in new[] { "", " by 42" })
             {
                 Host.Dispose();
                 Host = new GameHost();
@@ -291,6 +292,11 @@ namespace ValheimRailway.Tests
                 Assert.Equal(refused, used.Contains("[message] Stand near the lever and check junction and lever ward permissions."));
                 Assert.Equal(refused, used.Contains("[message] Stand near the train controls and check ward permissions."));
             }
+            Line(8, 4);
+            Line(1, 36, "VR_TrackStation");
+            Line(2, 40);
+            Do("place VR_RailPlatform 0 0.3 46", "player 3.5 0 37");
+            Assert.Contains("[message] Empty train summoned to Station.", Do($"use #{Number("VR_TrackStation (0.00, 0.00, 36.00)")} ctrl", "wait 10"));
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Jotunn (Valheim modding library): CommandManager; the F5 console hands typed lines to registered commands. Only what the mod, the host and the tests use.
+// Stand-in for Jotunn (Valheim modding library): CommandManager; the F5 console hands typed lines to registered commands and answers help with each one's Help. Only what the mod, the host and the tests use.
 using System;
 using System.Collections.Generic;
 using Jotunn.Entities;
@@ -26,6 +26,11 @@ namespace Jotunn.Managers
             if (words.Length == 0) return;
             Terminal context = UnityEngine.Object.FindObjectOfType<Terminal>();
             if (context == null) context = new GameObject("Console").AddComponent<Terminal>();
+            if (string.Equals(words[0], "help", StringComparison.OrdinalIgnoreCase))
+            {
+                foreach (ConsoleCommand registered in _commands.Values) context.AddString(registered.Name + " - " + registered.Help);
+                return;
+            }
             if (!_commands.TryGetValue(words[0], out ConsoleCommand command))
             {
                 context.AddString("Unknown command " + words[0]);
