@@ -293,10 +293,8 @@ namespace ValheimRailway.Tests
                 Assert.Equal(refused, used.Contains("[message] Stand near the train controls and check ward permissions."));
             }
             Line(8, 4);
-            Line(1, 36, "VR_TrackStation");
-            Line(2, 40);
-            Do("place VR_RailPlatform 0 0.3 46", "player 3.5 0 37");
-            Assert.Contains("[message] Empty train summoned to Station.", Do($"use #{Number("VR_TrackStation (0.00, 0.00, 36.00)")} ctrl", "wait 10"));
+            Do("place VR_TrackStation 0 0 36", "place VR_TrackStraight 0 0 40", "place VR_TrackStraight 0 0 44", "place VR_RailPlatform 0 0.3 46", "player 3.5 0 37");
+            Assert.Contains("[message] Empty train summoned to Station.", Do($"use #{Number("VR_TrackStation (0.00, 0.00, 36.00)")} ctrl", "wait 2"));
         }
     }
 }
