@@ -342,7 +342,7 @@ namespace ValheimRailway.Rails
         internal bool IsStillValid(out string reason)
         {
             if (!World.IsStillValid(out reason) || !StationCallAccess.CanUseStation(Caller, Station)
-                || Caller.GetComponent<ZNetView>()?.GetZDO().GetOwner() != CallerPeer)
+                || Caller.GetComponent<ZNetView>()?.GetZDO()?.GetOwner() != CallerPeer)
             { reason = "Caller, station or persistent world changed before the summon."; return false; }
             foreach (Move move in Moves)
             {

@@ -724,7 +724,7 @@ namespace ValheimRailway.Rails
                     && Quaternion.Angle(link.LocalRotation, record.Zdo.GetQuaternion(
                         "VR_LocalRotation", Quaternion.identity)) <= 0.01f)
                 {
-                    ZDOID? carId = link.Car.GetComponent<ZNetView>()?.GetZDO().m_uid;
+                    ZDOID? carId = link.Car.GetComponent<ZNetView>()?.GetZDO()?.m_uid;
                     reattached = carId.HasValue && carId.Value == record.Zdo.GetZDOID("VR_ParentCar");
                 }
                 if (!reattached)

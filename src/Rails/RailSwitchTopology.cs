@@ -409,7 +409,8 @@ namespace ValheimRailway.Rails
                 {
                     continue;
                 }
-                if (pendingSpace && result.Length < MaximumLength - 1) result.Append(' ');
+                if (pendingSpace && result.Length >= MaximumLength - 1) break;
+                if (pendingSpace) result.Append(' ');
                 pendingSpace = false;
                 result.Append(c);
             }

@@ -79,11 +79,14 @@ namespace ValheimRailway.Rails
             ZDOID leaderId, out List<AbsentSlot> hints, out string reason)
         {
             hints = new List<AbsentSlot>();
-            reason = "The host cannot prove the train roster for an ownership " +
-                "handoff.";
+            string unproven = "The host cannot prove the train roster for " +
+                "an ownership handoff.";
+            reason = unproven;
             if (ZNet.instance == null || !ZNet.instance.IsServer() ||
-                !world.Complete || !world.IsStillValid(out reason) ||
-                !world.Records.TryGetValue(leaderId, out
+                !world.Complete || !world.IsStillValid(out reason))
+                return false;
+            reason = unproven;
+            if (!world.Records.TryGetValue(leaderId, out
                     EmptyTrainWorldSnapshot.Record current))
                 return false;
             HashSet<ZDOID> cars = new HashSet<ZDOID>();
