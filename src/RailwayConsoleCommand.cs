@@ -45,7 +45,7 @@ namespace ValheimRailway
             switch (operation)
             {
                 case "snap":
-                    Reply(context, train.SnapToNearestTrack(6f) ? "Nearest platform snapped to track." : "No track was close enough.");
+                    Reply(context, train.SnapToNearestTrack(TrainConsist.ManualSnapDistance) ? "Nearest platform snapped to track." : "No track was close enough.");
                     return;
                 case "go":
                 case "start":
@@ -106,7 +106,7 @@ namespace ValheimRailway
                     Reply(context, "vr_train status | snap | go [-2..2] | speed <-2..2> | forward [0..2] | reverse [0..2] | stop | couple. 1=100%, 1.5=150%, 2=200% ultra-fast. Negative throttle moves backward without turning the train. Station-stop rails brake in either direction; command a direction to depart again.");
                     return;
                 case "status":
-                    Reply(context, string.Format("Nearest platform: track={0}, speed={1:0.00} m/s, ", train.HasTrack, train.Speed) + string.Format("requested={0:0}% (200% maximum), ", train.RequestedThrottle * 100f) + string.Format("mounted pieces={0}/{1}.", train.LeaderCar.MountedPieceCount, 128));
+                    Reply(context, string.Format("Nearest platform: track={0}, speed={1:0.00} m/s, ", train.HasTrack, train.Speed) + string.Format("requested={0:0}% (200% maximum), ", train.RequestedThrottle * 100f) + string.Format("mounted pieces={0}/{1}.", train.LeaderCar.MountedPieceCount, TrainCar.MaximumMountedPieces));
                     return;
                 default:
                     Reply(context, "Unknown train command '" + operation + "'. Use vr_train help.", true);

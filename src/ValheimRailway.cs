@@ -217,7 +217,7 @@ namespace ValheimRailway
         {
             HashSet<ZDOID> parents = new HashSet<ZDOID>();
             List<string> keys = new List<string> { "VR_ParentCar", "VR_RailSegment", "VR_Follower0" };
-            for (int i = 0; i < 128; i++) keys.Add("VR_MountedChild" + i);
+            for (int i = 0; i < Trains.TrainCar.MaximumMountedPieces; i++) keys.Add("VR_MountedChild" + i);
             foreach (string key in keys)
             {
                 int hash = StringExtensionMethods.GetStableHashCode(key + "_u");

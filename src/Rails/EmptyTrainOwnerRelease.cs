@@ -15,7 +15,7 @@ namespace ValheimRailway.Rails
         private const string RequestRpc = "VR_EmptyReleaseRequest_v1";
         private const string ReplyRpc = "VR_EmptyReleaseReply_v1";
         private const int MaximumParts = 258;
-        private const int MaximumAbsentSlots = 2 * 128;
+        private const int MaximumAbsentSlots = 2 * TrainCar.MaximumMountedPieces;
         private static EmptyTrainOwnerRelease _instance;
         private readonly HashSet<ZRpc> _registered = new HashSet<ZRpc>();
         private readonly HashSet<string> _seen = new HashSet<string>(
@@ -96,7 +96,7 @@ namespace ValheimRailway.Rails
                     cars.Count > 2 || current.Identity.Length == 0 ||
                     current.Identity.Length > 128)
                     return false;
-                for (int index = 0; index < 128; index++)
+                for (int index = 0; index < TrainCar.MaximumMountedPieces; index++)
                 {
                     string key = "VR_MountedChild" + index;
                     if (!world.TryResolve(current.Zdo, key,
@@ -287,7 +287,7 @@ namespace ValheimRailway.Rails
                         string childIdentity = package.ReadString();
                         if (car.IsNone() || carIdentity.Length == 0 ||
                             carIdentity.Length > 128 || slot < 0 ||
-                            slot >= 128 ||
+                            slot >= TrainCar.MaximumMountedPieces ||
                             childIdentity.Length == 0 ||
                             childIdentity.Length > 128 ||
                             !identities.Add(car + ":" + slot))
@@ -422,7 +422,7 @@ namespace ValheimRailway.Rails
                 persistentIds.Add(current.GetString("VR_PersistentId", string.Empty));
                 TrainCar car = currentObject.GetComponent<TrainCar>();
                 HashSet<ZDOID> mounted = new HashSet<ZDOID>();
-                for (int index = 0; index < 128; index++)
+                for (int index = 0; index < TrainCar.MaximumMountedPieces; index++)
                 {
                     if (!TrainConsist.TryResolveSwitchReference(current,
                             "VR_MountedChild" + index,

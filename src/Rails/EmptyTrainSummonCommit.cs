@@ -45,7 +45,7 @@ namespace ValheimRailway.Rails
                     }
                     if (plan.RepairedChildRosters.TryGetValue(move.Record.Id, out List<EmptyTrainWorldSnapshot.Record> repairedChildren))
                     {
-                        for (int i = 0; i < 128; i++)
+                        for (int i = 0; i < Trains.TrainCar.MaximumMountedPieces; i++)
                         {
                             string key = "VR_MountedChild" + i;
                             if (i < repairedChildren.Count)
@@ -117,7 +117,7 @@ namespace ValheimRailway.Rails
                 _distance = Zdo.GetFloat("VR_RailDistance", 0); _reverse = Zdo.GetBool("VR_RailReverse", false); _speed = Zdo.GetFloat("VR_RailSpeed", 0); _throttle = Zdo.GetFloat("VR_RequestedThrottle", 0); _summonEpoch = Zdo.GetLong("VR_SummonEpoch", 0L);
                 if (repairRoster)
                 {
-                    _childIds = new ZDOID[128]; _childIdentities = new string[_childIds.Length];
+                    _childIds = new ZDOID[Trains.TrainCar.MaximumMountedPieces]; _childIdentities = new string[_childIds.Length];
                     for (int i = 0; i < _childIds.Length; i++) { _childIds[i] = Zdo.GetZDOID("VR_MountedChild" + i); _childIdentities[i] = Zdo.GetString("VR_MountedChild" + i + "_persistentId", string.Empty); }
                 }
             }

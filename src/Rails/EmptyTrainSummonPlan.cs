@@ -146,7 +146,7 @@ namespace ValheimRailway.Rails
                         HashSet<ZDOID> carParts = new HashSet<ZDOID>();
                         List<EmptyTrainWorldSnapshot.Record> validMounted = new List<EmptyTrainWorldSnapshot.Record>();
                         bool abandonedChild = false;
-                        for (int slot = 0; slot < 128; slot++)
+                        for (int slot = 0; slot < TrainCar.MaximumMountedPieces; slot++)
                         {
                             string key = "VR_MountedChild" + slot.ToString();
                             if (!world.TryResolve(current.Zdo, key, out EmptyTrainWorldSnapshot.Record mounted, out bool childUnresolved))

@@ -217,7 +217,7 @@ namespace ValheimRailway.Rails
                     WriteSwitchReference(writer, zdo, "VR_Follower0");
                     writer.Write(zdo.GetFloat("VR_Follower0Spacing", 0f));
                     WriteSwitchReference(writer, zdo, "VR_CalledStation");
-                    for (int index = 0; index < 128; index++) WriteSwitchReference(writer, zdo, "VR_MountedChild" + index);
+                    for (int index = 0; index < TrainCar.MaximumMountedPieces; index++) WriteSwitchReference(writer, zdo, "VR_MountedChild" + index);
                 }
                 writer.Flush();
                 using (SHA256 sha = SHA256.Create()) { return BitConverter.ToString(sha.ComputeHash(stream.ToArray())).Replace("-", string.Empty); }

@@ -73,7 +73,7 @@ namespace ValheimRailway.Rails
             if (alt)
             {
                 if (player != Player.m_localPlayer || !StationCallAccess.CanUseStation(player, this) || TextInput.instance == null) return false;
-                TextInput.instance.RequestText(this, "Station name", 32);
+                TextInput.instance.RequestText(this, "Station name", StationNameText.MaximumLength);
                 return true;
             }
             if (EmptyTrainSummonService.ReleaseEnabled && (ZInput.GetKey(KeyCode.LeftControl) || ZInput.GetKey(KeyCode.RightControl)))
@@ -239,7 +239,7 @@ namespace ValheimRailway.Rails
                 if (train.IsStoppedAtStation(this)) { message = "A stopped train is already at this station."; return false; }
             }
             trains.Sort((a, b) => (a.transform.position - transform.position).sqrMagnitude.CompareTo((b.transform.position - transform.position).sqrMagnitude));
-            int remainingRegistryBudget = 8192;
+            int remainingRegistryBudget = StationCallRoute.MaximumRequestSteps;
             TrainConsist best = null;
             float bestDistance = float.PositiveInfinity;
             int examinedCandidates = 0;
@@ -248,7 +248,7 @@ namespace ValheimRailway.Rails
             {
                 if (++examinedCandidates > MaximumCandidates || remainingRegistryBudget <= 0) break;
                 if (!train.IsAvailableForStationCall || !StationCallAccess.HasWardAccess(caller, train.transform.position)) continue;
-                int localRailBudget = Mathf.Min(2048, remainingRegistryBudget);
+                int localRailBudget = Mathf.Min(StationCallRoute.MaximumSteps, remainingRegistryBudget);
                 int spentLocalRailBudget = localRailBudget;
                 bool foundLocalRoute = train.TryGetStationCallRoute(this, ref localRailBudget, out StationCallRoute route);
                 remainingRegistryBudget -= spentLocalRailBudget - localRailBudget;

@@ -241,7 +241,7 @@ namespace ValheimRailway.Rails
                 proof.Peer.m_rpc.Invoke(ProofRequestRpc, request);
             }
             while (_proofs.Count > 0 && !ProofsComplete()
-                && Time.realtimeSinceStartup - _proofSentAt < 1f) yield return null;
+                && Time.realtimeSinceStartup - _proofSentAt < RailSwitchReceiptPolicy.MaximumAge) yield return null;
             if (!ValidateProofs(lever.JunctionPosition, out reason)) { Reply(caller, reason); yield break; }
 
             Player callerNow = callerContext.Resolve();
@@ -294,7 +294,7 @@ namespace ValheimRailway.Rails
             foreach (var car in world.Cars)
             {
                 var mounted = new HashSet<ZDOID>();
-                for (int i = 0; i < 128; i++)
+                for (int i = 0; i < TrainCar.MaximumMountedPieces; i++)
                 {
                     EmptyTrainWorldSnapshot.Record child; bool missing;
                     if (!world.TryResolve(car.Zdo, "VR_MountedChild" + i, out child, out missing)
@@ -381,7 +381,7 @@ namespace ValheimRailway.Rails
                         footprint.Encapsulate(part.WorldBounds);
                         _strictUnloaded.Add(part);
                     }
-                    if (RailSwitchSafetyMath.Touches(lever.JunctionPosition, footprint, 96f))
+                    if (RailSwitchSafetyMath.Touches(lever.JunctionPosition, footprint, RailSwitchSafetyMath.RemoteClearance))
                     { reason = "A nearby train is unloaded; the host must load it before changing this junction."; return false; }
                 }
             }

@@ -1969,7 +1969,7 @@ namespace ValheimRailway.Trains
                 absoluteSpeed * Mathf.Max(Time.fixedDeltaTime, 0.02f)) * 2f);
             // Every mounted piece must be loaded, linked to this car and have
             // valid collider bounds.
-            for (var i = 0; i < 128; i++)
+            for (var i = 0; i < TrainCar.MaximumMountedPieces; i++)
             {
                 ZDO child;
                 bool empty;
@@ -2299,7 +2299,7 @@ namespace ValheimRailway.Trains
                 return false;
             }
             if (actionValue < 0 || actionValue > 4 || !TrainSpeed.IsFinite(selectedThrottle) ||
-                selectedThrottle < 0.25f || selectedThrottle > 2f)
+                selectedThrottle < 0.25f || selectedThrottle > TrainSpeed.MaximumThrottle)
             {
                 return false;
             }

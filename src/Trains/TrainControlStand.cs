@@ -82,7 +82,7 @@ namespace ValheimRailway.Trains
         public bool TryOperate(bool reverse, out string message)
         {
             if (!TryResolveOperationalConsist(out TrainConsist consist, out message)) return false;
-            if (!consist.HasTrack && !consist.SnapToNearestTrack(6f))
+            if (!consist.HasTrack && !consist.SnapToNearestTrack(TrainConsist.ManualSnapDistance))
             {
                 message = "Train is not close enough to a rail.";
                 return false;
