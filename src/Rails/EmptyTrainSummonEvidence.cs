@@ -162,8 +162,8 @@ namespace ValheimRailway.Rails
                     Vector3 min = b.min, max = b.max;
                     for (int i = 0; i < 4; i++)
                     {
-                        Vector3 y = new Vector3((i & 1) == 0 ? min.x : max.x, b.center.y, (i & 2) == 0 ? min.z : max.z);
-                        if (!ZNetScene.InActiveArea(y, _server.GetReferencePosition()) || !ZoneSystem.instance.IsZoneLoaded(y))
+                        Vector3 corner = new Vector3((i & 1) == 0 ? min.x : max.x, b.center.y, (i & 2) == 0 ? min.z : max.z);
+                        if (!ZNetScene.InActiveArea(corner, _server.GetReferencePosition()) || !ZoneSystem.instance.IsZoneLoaded(corner))
                             return Fail("Every part of the destination train must be inside the host's currently loaded area.", out reason);
                     }
                 }

@@ -249,9 +249,9 @@ namespace ValheimRailway.Rails
                 if (++examinedCandidates > MaximumCandidates || remainingRegistryBudget <= 0) break;
                 if (!train.IsAvailableForStationCall || !StationCallAccess.HasWardAccess(caller, train.transform.position)) continue;
                 int localRailBudget = Mathf.Min(StationCallRoute.MaximumSteps, remainingRegistryBudget);
-                int spentLocalRailBudget = localRailBudget;
+                int initialLocalRailBudget = localRailBudget;
                 bool foundLocalRoute = train.TryGetStationCallRoute(this, ref localRailBudget, out StationCallRoute route);
-                remainingRegistryBudget -= spentLocalRailBudget - localRailBudget;
+                remainingRegistryBudget -= initialLocalRailBudget - localRailBudget;
                 routeLimitReached |= localRailBudget <= 0;
                 if (!foundLocalRoute || route == null) continue;
                 if (route.Distance <= 0.15f) { message = "A stopped train is already at this station."; return false; }

@@ -93,12 +93,12 @@ namespace ValheimRailway.Rails
             if (_networkView == null) _networkView = GetComponent<ZNetView>();
             if (!isActiveAndEnabled || !gameObject.scene.IsValid() || _networkView == null ||
                 !_networkView.IsValid() || gameObject.layer == LayerMask.NameToLayer("ghost")) return false;
-            ZDO safety = _networkView.GetZDO();
-            if (safety.GetBool("VR_Mounted", false) || !safety.GetZDOID("VR_ParentCar").IsNone() ||
-                safety.GetString("VR_ParentCar_persistentId", string.Empty).Length > 0 ||
+            ZDO zdo = _networkView.GetZDO();
+            if (zdo.GetBool("VR_Mounted", false) || !zdo.GetZDOID("VR_ParentCar").IsNone() ||
+                zdo.GetString("VR_ParentCar_persistentId", string.Empty).Length > 0 ||
                 GetComponentInParent<Trains.TrainCar>() != null ||
-                !EmptyTrainWorldSnapshot.UnitSavedScale(safety) || !RailSwitchSafetyMath.HasUnitHierarchyScale(transform)) return false;
-            selection = safety.GetInt("VR_RailSwitchSelection", 0);
+                !EmptyTrainWorldSnapshot.UnitSavedScale(zdo) || !RailSwitchSafetyMath.HasUnitHierarchyScale(transform)) return false;
+            selection = zdo.GetInt("VR_RailSwitchSelection", 0);
             return selection is 0 or 1;
         }
 

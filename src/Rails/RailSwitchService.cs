@@ -198,7 +198,7 @@ namespace ValheimRailway.Rails
             if (view == null || !view.IsValid()) yield break;
             ZDO zdo = view.GetZDO();
             uint revision = zdo.DataRevision;
-            ushort owner = zdo.OwnerRevision;
+            ushort ownerRevision = zdo.OwnerRevision;
             EmptyTrainWorldSnapshot world = new EmptyTrainWorldSnapshot();
             IEnumerator capture = world.CaptureForSwitch();
             while (capture.MoveNext()) yield return capture.Current;
@@ -208,7 +208,7 @@ namespace ValheimRailway.Rails
             if (!world.IsStillValidForSwitch(out reason) || !ValidateCars(world, lever, out reason)) { Reply(caller, reason); yield break; }
             List<ZDO> wardZdos = new List<ZDO>();
             foreach (EmptyTrainWorldSnapshot.Record ward in world.Wards) wardZdos.Add(ward.Zdo);
-            PersistentSummonWardAccess.WardSnapshot radii;
+            PersistentSummonWardAccess.WardSnapshot wardSnapshot;
             if (!PersistentSummonWardAccess.TryCapture(callerContext.PlayerId, wardZdos,
                 zward =>
                 {
@@ -216,9 +216,9 @@ namespace ValheimRailway.Rails
                     if (!world.Records.TryGetValue(zward.m_uid, out record)) return null;
                     return record.Prefab.GetComponent<PrivateArea>()?.m_radius;
                 },
-                out radii, out reason)
-                || !radii.CanUsePoint(lever.JunctionPosition, out reason)
-                || !radii.CanUsePoint(lever.InteractionPosition, out reason))
+                out wardSnapshot, out reason)
+                || !wardSnapshot.CanUsePoint(lever.JunctionPosition, out reason)
+                || !wardSnapshot.CanUsePoint(lever.InteractionPosition, out reason))
             { Reply(caller, reason); yield break; }
             ValheimRailway.Rails.RailSegment stem, routeA, routeB;
             if (!RailRegistry.TryGetSwitchJunction(lever, out stem, out routeA, out routeB, out reason)
@@ -246,10 +246,10 @@ namespace ValheimRailway.Rails
 
             Player callerNow = callerContext.Resolve();
             if (lever == null || view == null || !view.IsValid() || view.GetZDO() != zdo
-                || zdo.DataRevision != revision || zdo.OwnerRevision != owner || !lever.CanUse(callerNow)
+                || zdo.DataRevision != revision || zdo.OwnerRevision != ownerRevision || !lever.CanUse(callerNow)
                 || !world.IsStillValidForSwitch(out reason) || !lever.CanChangeSelection(out reason)
-                || !radii.CanUsePoint(lever.JunctionPosition, out reason)
-                || !radii.CanUsePoint(lever.InteractionPosition, out reason)
+                || !wardSnapshot.CanUsePoint(lever.JunctionPosition, out reason)
+                || !wardSnapshot.CanUsePoint(lever.InteractionPosition, out reason)
                 || !ValidateFinalFootprints(lever, stem, routeA, routeB, out reason))
             { Reply(caller, "Junction, caller, train or ownership state changed during the check. " + reason); yield break; }
             lever.CommitHostSelection(oldSelection, selection, out reason);
@@ -319,9 +319,9 @@ namespace ValheimRailway.Rails
                 }
                 else if (loadedConsist != null && loadedConsist.HasLocalNetworkAuthority)
                 {
-                    Bounds footprint; float root;
-                    if (!loadedConsist.TryGetSwitchFootprint(out footprint, out root, out reason)) return false;
-                    if (RailSwitchSafetyMath.Touches(lever.JunctionPosition, footprint, root))
+                    Bounds footprint; float approach;
+                    if (!loadedConsist.TryGetSwitchFootprint(out footprint, out approach, out reason)) return false;
+                    if (RailSwitchSafetyMath.Touches(lever.JunctionPosition, footprint, approach))
                     { reason = "Junction busy: a train or mounted part has not cleared it."; return false; }
                     _localCars.Add(loadedConsist);
                 }
@@ -570,7 +570,7 @@ namespace ValheimRailway.Rails
                 for (int i = 0; i < count; i++)
                 {
                     ZDOID id = package.ReadZDOID();
-                    int replyRevision = package.ReadInt();
+                    int replyPrefab = package.ReadInt();
                     uint replyDataRevision = package.ReadUInt();
                     ushort replyOwnerRevision = package.ReadUShort();
                     long replyOwner = package.ReadLong();
@@ -583,7 +583,7 @@ namespace ValheimRailway.Rails
                         || !RailSwitchReceiptPolicy.ExactOwnerAndTopology(
                             proof.Peer.m_uid, replyOwner, expected.Owner,
                             replyOwnerRevision, expected.OwnerRevision,
-                            replyRevision, expected.Zdo.GetPrefab(), replyTopology,
+                            replyPrefab, expected.Zdo.GetPrefab(), replyTopology,
                             expected.SwitchTopologySignature)
                         || !expected.SwitchTopologyUnchanged
                         || !EmptyTrainWorldSnapshot.Finite(position) || !EmptyTrainWorldSnapshot.Finite(center)

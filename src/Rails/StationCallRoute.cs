@@ -145,8 +145,8 @@ namespace ValheimRailway.Rails
             var areas = AreasField?.GetValue(null) as List<PrivateArea>;
             if (areas == null)
                 return false;
-            long localId = player.GetPlayerID();
-            if (localId == 0)
+            long playerId = player.GetPlayerID();
+            if (playerId == 0)
                 return false;
             bool covered = false;
             bool allowed = false;
@@ -160,12 +160,12 @@ namespace ValheimRailway.Rails
                 ZDO zdo = view.GetZDO();
                 if (!zdo.GetBool("enabled", false))
                     continue;
-                Vector3 center = position - area.transform.position;
-                if (center.x * center.x + center.z * center.z >= area.m_radius * area.m_radius)
+                Vector3 offset = position - area.transform.position;
+                if (offset.x * offset.x + offset.z * offset.z >= area.m_radius * area.m_radius)
                     continue;
                 covered = true;
                 var ownedPiece = area.GetComponent<Piece>();
-                if (ownedPiece != null && ownedPiece.GetCreator() == localId)
+                if (ownedPiece != null && ownedPiece.GetCreator() == playerId)
                 {
                     allowed = true;
                     continue;
@@ -176,7 +176,7 @@ namespace ValheimRailway.Rails
                     return false; // reject a corrupt permitted count
                 for (int p = 0; p < permitted; ++p)
                 {
-                    if (zdo.GetLong("pu_id" + p) == localId)
+                    if (zdo.GetLong("pu_id" + p) == playerId)
                     {
                         allowed = true;
                         break;

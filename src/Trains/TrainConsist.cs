@@ -1336,14 +1336,14 @@ namespace ValheimRailway.Trains
             PruneMissingCars();
             commonTravelledDistance = travelledDistance;
             var exact = true;
-            foreach (var carTransform in _cars)
+            foreach (var car in _cars)
             {
-                if (carTransform == null || carTransform.transform == transform)
+                if (car == null || car.transform == transform)
                 {
                     continue;
                 }
 
-                var followerConsist = carTransform.GetComponent<TrainConsist>();
+                var followerConsist = car.GetComponent<TrainConsist>();
                 if (followerConsist != null && followerConsist != this)
                 {
                     var acceptedTravelledDistance = followerConsist.AdvanceAsFollower(
@@ -1357,7 +1357,7 @@ namespace ValheimRailway.Trains
                     continue;
                 }
 
-                var headDistance = _routeTape.HeadDistance - carTransform.DistanceBehindLeader;
+                var headDistance = _routeTape.HeadDistance - car.DistanceBehindLeader;
                 Vector3 samplePosition;
                 Quaternion sampleRotation;
                 if (!_routeTape.TrySample(headDistance, out samplePosition, out sampleRotation))
@@ -1366,7 +1366,7 @@ namespace ValheimRailway.Trains
                     continue;
                 }
 
-                var followerBody = carTransform.GetComponent<Rigidbody>();
+                var followerBody = car.GetComponent<Rigidbody>();
                 if (followerBody != null && !immediate)
                 {
                     followerBody.MovePosition(samplePosition);
@@ -1374,7 +1374,7 @@ namespace ValheimRailway.Trains
                 }
                 else
                 {
-                    carTransform.transform.SetPositionAndRotation(samplePosition, sampleRotation);
+                    car.transform.SetPositionAndRotation(samplePosition, sampleRotation);
                 }
             }
             return exact;
@@ -1415,13 +1415,13 @@ namespace ValheimRailway.Trains
         private void SeedRouteTapeFromLoadedFollowerOrReset(RailPose headPose)
         {
             PruneMissingCars();
-            foreach (var carTransform in _cars)
+            foreach (var car in _cars)
             {
-                if (carTransform == null || carTransform.transform == transform)
+                if (car == null || car.transform == transform)
                 {
                     continue;
                 }
-                _routeTape.Seed(carTransform.transform.position, carTransform.transform.rotation,
+                _routeTape.Seed(car.transform.position, car.transform.rotation,
                     headPose.Position, headPose.Rotation);
                 return;
             }
@@ -2058,17 +2058,17 @@ namespace ValheimRailway.Trains
             {
                 return false;
             }
-            foreach (var link in _cars)
+            foreach (var car in _cars)
             {
-                TrainConsist follower = link != null ? link.GetComponent<TrainConsist>() : null;
-                Bounds f;
-                float a;
-                if (follower == null || !follower.TryGetSwitchFootprint(out f, out a, out reason))
+                TrainConsist follower = car != null ? car.GetComponent<TrainConsist>() : null;
+                Bounds followerBounds;
+                float followerApproach;
+                if (follower == null || !follower.TryGetSwitchFootprint(out followerBounds, out followerApproach, out reason))
                 {
                     reason = "A coupled carriage is not ready for a safe switch change. " + reason;
                     return false;
                 }
-                if (RailSwitchSafetyMath.Touches(junction, f, approach))
+                if (RailSwitchSafetyMath.Touches(junction, followerBounds, approach))
                 {
                     reason = "Junction busy: a coupled carriage has not cleared it.";
                     return false;

@@ -30,15 +30,15 @@ namespace ValheimRailway.Trains
         private static IEnumerable<CodeInstruction> CaptureNativeTargets(IEnumerable<CodeInstruction> instructions)
         {
             var code = new List<CodeInstruction>(instructions);
-            var position = AccessTools.Method(typeof(Rigidbody), nameof(Rigidbody.MovePosition));
-            var rotation = AccessTools.Method(typeof(Rigidbody), nameof(Rigidbody.MoveRotation));
+            var movePosition = AccessTools.Method(typeof(Rigidbody), nameof(Rigidbody.MovePosition));
+            var moveRotation = AccessTools.Method(typeof(Rigidbody), nameof(Rigidbody.MoveRotation));
 
             int positions = 0;
             int rotations = 0;
             foreach (var instruction in code)
             {
-                if (instruction.Calls(position)) positions++;
-                if (instruction.Calls(rotation)) rotations++;
+                if (instruction.Calls(movePosition)) positions++;
+                if (instruction.Calls(moveRotation)) rotations++;
             }
             if (positions != 1 || rotations != 1)
             {
@@ -51,12 +51,12 @@ namespace ValheimRailway.Trains
             var capturedRotation = AccessTools.Method(typeof(TrainObservedMotionPatches), nameof(MoveAndCaptureRotation));
             foreach (var instruction in code)
             {
-                if (instruction.Calls(position))
+                if (instruction.Calls(movePosition))
                 {
                     instruction.opcode = OpCodes.Call;
                     instruction.operand = capturedPosition;
                 }
-                else if (instruction.Calls(rotation))
+                else if (instruction.Calls(moveRotation))
                 {
                     instruction.opcode = OpCodes.Call;
                     instruction.operand = capturedRotation;
