@@ -306,7 +306,7 @@ namespace ValheimRailway.Rails
                 bounds.Encapsulate(new Vector3(center.x - radius, bounds.min.y, center.z - radius));
                 bounds.Encapsulate(new Vector3(center.x + radius, bounds.max.y, center.z + radius));
             }
-            return any && (scale = bounds.size).sqrMagnitude < 10000f;
+            return any && bounds.size.sqrMagnitude < 10000f;
         }
         private static bool UniformScale(Vector3 scale) { return Finite(scale) && Math.Abs(scale.x) == Math.Abs(scale.y) && Math.Abs(scale.x) == Math.Abs(scale.z); }
         private static bool IsRelevantPrefab(GameObject prefab) { return prefab.GetComponent<RailSegment>() != null || prefab.GetComponent<TrainCar>() != null || prefab.GetComponent<PrivateArea>() != null || prefab.GetComponent<RailSwitch>() != null; }

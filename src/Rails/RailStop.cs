@@ -277,7 +277,7 @@ namespace ValheimRailway.Rails
             _pendingUntil = Time.time + 5f;
             PersistentZdoReferences.Set(stationZdo, DispatchTrainKey, _pendingTrainId);
             stationZdo.Set(DispatchCallerKey, callerId);
-            long expiresAt = NetworkTimeTicks() + (long)(TimeSpan.TicksPerSecond * 5L);
+            long expiresAt = NetworkTimeTicks() + TimeSpan.TicksPerSecond * 5L;
             stationZdo.Set(DispatchExpiryKey, expiresAt);
             bool accepted = best.RequestStationCall(this, callerId, expiresAt, out bool willSettle);
             if (!accepted) ClearPendingDispatch(false);

@@ -107,13 +107,12 @@ namespace ValheimRailway.Rails
             bool stationaryNetworkPiece = isActiveAndEnabled && gameObject.scene.IsValid() &&
                                           _networkView != null && _networkView.IsValid() &&
                                           gameObject.layer != LayerMask.NameToLayer("ghost");
-            bool shouldRegister = stationaryNetworkPiece;
-            if (shouldRegister && !_registered)
+            if (stationaryNetworkPiece && !_registered)
             {
                 RailRegistry.RegisterSwitch(this);
                 _registered = true;
             }
-            else if (!shouldRegister && _registered)
+            else if (!stationaryNetworkPiece && _registered)
             {
                 RailRegistry.UnregisterSwitch(this);
                 _registered = false;

@@ -942,21 +942,20 @@ namespace ValheimRailway.Trains
                 return false;
             }
 
-            var followerTrain = follower;
             followerCar.ConfigureFollowerDistance(spacing);
             _cars.Add(followerCar);
 
             // Seed the route tape so the follower keeps its current headway.
-            _routeTape.Seed(followerTrain.transform.position, followerTrain.transform.rotation,
+            _routeTape.Seed(follower.transform.position, follower.transform.rotation,
                 transform.position, transform.rotation);
 
-            followerTrain.EmergencyStop();
-            followerTrain.enabled = false;
+            follower.EmergencyStop();
+            follower.enabled = false;
             _pendingFollowerId = followerView.GetZDO().m_uid;
             _pendingFollowerSpacing = spacing;
             PersistState(true);
 
-            reason = "Coupled " + followerTrain.name + " at " + spacing.ToString("0.0") + " m.";
+            reason = "Coupled " + follower.name + " at " + spacing.ToString("0.0") + " m.";
             return true;
         }
 

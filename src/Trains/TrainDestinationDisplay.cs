@@ -181,7 +181,7 @@ namespace ValheimRailway.Trains
 
             int split = name.LastIndexOf(' ', 16, 16);
             if (split < 12) split = 16;
-            return name.Substring(0, split).TrimEnd(Array.Empty<char>()) + "\n" + name.Substring(split).TrimStart(Array.Empty<char>());
+            return name.Substring(0, split).TrimEnd() + "\n" + name.Substring(split).TrimStart();
         }
     }
 
